@@ -7,7 +7,7 @@ namespace LordaLor
     internal class ParameterGeneric : Parameter, IParameterGeneric
     {
 #region Private members
-        private Parameter parameter;
+        private NetParamLibCS.Parameter parameter;
         private bool isCallbackSet = false;
         private event PropertyChangedEventHandler valueChanged;
         /// <summary>

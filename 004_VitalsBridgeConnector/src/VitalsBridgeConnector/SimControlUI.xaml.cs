@@ -126,7 +126,7 @@ namespace VitalsBridgeConnector
                     logger.Info("Creating Zalrevel Simulation Interface " + zalrevelSDKName);
                     // The simulator interface is created once and reused across stop and restart;
                     // it is only dropped on program exit or a lost connection.
-                    zalrevelSimInterface = LordaLor.Tools.CreateManikin(null, null);
+                    zalrevelSimInterface = ManikinFactory.CreateManikin();
                     zalrevelSimInterface.SetParameterListName(zalrevelSDKName);
                     zalrevelSimInterface.Initialize();
                 }

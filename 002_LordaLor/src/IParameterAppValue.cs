@@ -7,7 +7,7 @@ namespace LordaLor
     //! Parameter application that just holds a value
     //! Read only or read/write, depending on the Net Manager
     //!
-    public interface IList<TValue>
+    public interface IParameterAppValue<TValue>
     {
         /// <summary>
         /// Writes may be refused when the parameter is read-only.
