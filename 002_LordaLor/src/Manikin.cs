@@ -130,7 +130,7 @@ namespace LordaLor
         public List<IUserDefinedVariable> GetUserDefinedVariables()
         {
             return client.getParameterNames(UserVariablePrefix)
-                .Select(full => (IUserDefinedVariable)Get(full, p => new UserDefinedVariableString(full.Substring(UserVariablePrefix.Length), p, () => IsConnected)))
+                .Select(full => (IUserDefinedVariable)Get(full, p => new UserDefinedVariableString(full.Substring(UserVariablePrefix.Length), p)))
                 .ToList();
         }
 
@@ -139,7 +139,7 @@ namespace LordaLor
             if (!IsConnected)
                 throw new ManikinException("Not connected to a simulator.");
             client.addParameter(UserVariablePrefix + name, value);
-            return Get(UserVariablePrefix + name, p => new UserDefinedVariableString(name, p, () => IsConnected));
+            return Get(UserVariablePrefix + name, p => new UserDefinedVariableString(name, p));
         }
 
         /// <summary>

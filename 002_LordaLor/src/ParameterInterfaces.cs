@@ -137,9 +137,9 @@ namespace LordaLor
         string Value { get; set; }
 
         /// <summary>
-        /// True while the variable is registered with the connected simulator.
+        /// While true, changes made on the simulator raise ValueChanged.
         /// </summary>
-        bool IsSubscribed { get; }
+        bool IsSubscribed { get; set; }
 
         /// <summary>
         /// Raised when the value changes on the simulator side.

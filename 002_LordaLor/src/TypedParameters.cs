@@ -112,19 +112,29 @@ namespace LordaLor
 
     internal class UserDefinedVariableString : TypedParameter<string>, IUserDefinedVariableString
     {
-        private readonly Func<bool> isConnected;
+        private event PropertyChangedEventHandler changed;
 
-        public UserDefinedVariableString(string name, NetParamLibCS.Parameter parameter, Func<bool> isConnected) : base(name, parameter)
+        public UserDefinedVariableString(string name, NetParamLibCS.Parameter parameter) : base(name, parameter)
         {
             Name = name;
-            this.isConnected = isConnected;
+            generic.ValueChanged += (sender, e) =>
+            {
+                if (IsSubscribed)
+                    changed?.Invoke(this, e);
+            };
         }
 
         public string Name { get; }
 
-        public bool IsSubscribed
+        public bool IsSubscribed { get; set; }
+
+        /// <summary>
+        /// Raised only while IsSubscribed is set.
+        /// </summary>
+        public new event PropertyChangedEventHandler ValueChanged
         {
-            get { return isConnected(); }
+            add { changed += value; }
+            remove { changed -= value; }
         }
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using VitalsBridgeConnector;
 
-namespace VItalsBridgeAppCommon {
+namespace VitalsBridgeAppCommon {
     static class Platform {
 
         /// <summary>
@@ -22,6 +22,13 @@ namespace VItalsBridgeAppCommon {
         
         public static BaseDiscoveryModel CreateDiscoveryModel() {
             return new VitalsBridgeDiscoveryModel();
+        }
+
+        /// <summary>
+        /// The connection of the unit the program is connected to, or null.
+        /// </summary>
+        public static CommController GetCurrentCommController() {
+            return ConnectionController.CurrentCommController;
         }
     }
 }

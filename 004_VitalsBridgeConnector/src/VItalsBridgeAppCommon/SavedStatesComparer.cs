@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace VItalsBridgeAppCommon
+namespace VitalsBridgeAppCommon
 {
     class SavedStatesComparer : IEqualityComparer<VitalsBridge3.VitalsBridgeCommon.SavedState>
     {

@@ -28,7 +28,7 @@ namespace VitalsBridgeConnector
         protected Hashtable bleReplies;
         protected List<ConnProperties> DiscoveredVBList;
         private ConnProperties selectedConnProp = null;
-        protected VItalsBridgeAppCommon.model.IBLEDiscoveryModel bleDiscoveryModel = null;
+        protected VitalsBridgeAppCommon.model.IBLEDiscoveryModel bleDiscoveryModel = null;
         protected readonly object locker = new object();
 
         protected static NLog.Logger logger = LogManager.GetCurrentClassLogger();

@@ -153,6 +153,40 @@ namespace VitalsBridgeConnector
 
         protected abstract Task ReadAndProcessDataAsync(CancellationToken cancelToken);
 
+        /// <summary>
+        /// Hands what the stream delivers to the JSON processor until it ends, fails or is cancelled.
+        /// </summary>
+        protected async Task ReadStreamAsync(System.IO.Stream stream, CancellationToken cancelToken)
+        {
+            byte[] buffer = new byte[4096];
+            while (this.Connected && !cancelToken.IsCancellationRequested)
+            {
+                int count;
+                try
+                {
+                    count = await stream.ReadAsync(buffer, 0, buffer.Length, cancelToken);
+                }
+                catch (Exception ex)
+                {
+                    logger.Info("Read from VitalsBridge ended: {0}", ex.Message);
+                    return;
+                }
+                if (count == 0)
+                {
+                    return;
+                }
+                Settings.CommunicationFromVBRecieved = true;
+                try
+                {
+                    this.jsonProcessor.ProcessIncomingData(Encoding.ASCII.GetString(buffer, 0, count));
+                }
+                catch (Exception ex)
+                {
+                    logger.Warn("Cannot process data from VitalsBridge: {0}", ex.Message);
+                }
+            }
+        }
+
         protected abstract Task SendByteData(byte[] dataToSend);
 
         abstract internal void CloseConnection();
@@ -187,7 +221,7 @@ namespace VitalsBridgeConnector
             try
             {
                 CalListRequest req = new CalListRequest();
-                req.calType = calType;
+                req.CalibType = calType;
                 // Over serial or Bluetooth the request goes out twice; the first copy's result is
                 // ignored and only the second decides the return value.
                 if (this.connType == ConnectionType.SerialOrBluetooth)

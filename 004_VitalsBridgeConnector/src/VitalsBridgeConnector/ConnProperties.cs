@@ -1,3 +1,4 @@
+using VitalsBridge3.VitalsBridgeCommon;
 using System.Net;
 
 namespace VitalsBridgeConnector

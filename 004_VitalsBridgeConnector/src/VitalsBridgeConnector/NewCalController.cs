@@ -1,5 +1,5 @@
 using System;
-using VitalsBridge3;
+using VitalsBridgeCommon = VitalsBridge3.VitalsBridgeCommon;
 
 namespace VitalsBridgeConnector
 {

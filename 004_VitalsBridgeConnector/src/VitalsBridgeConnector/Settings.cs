@@ -1,5 +1,5 @@
 using System.Net;
-using VitalsBridgeConnector.Models;
+using VitalsBridgeConnector.model;
 using Plugin.Settings.Abstractions;
 
 namespace VitalsBridgeConnector

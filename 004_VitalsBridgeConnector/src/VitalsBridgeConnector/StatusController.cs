@@ -2,7 +2,7 @@ using NLog;
 using System;
 using System.Threading.Tasks;
 using System.Timers;
-using VitalsBridge3;
+using VitalsBridgeCommon = VitalsBridge3.VitalsBridgeCommon;
 
 namespace VitalsBridgeConnector
 {

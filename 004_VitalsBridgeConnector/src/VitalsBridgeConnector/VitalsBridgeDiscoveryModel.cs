@@ -5,6 +5,7 @@ using System.Text;
 using Windows.Devices.Bluetooth;
 using System.Timers;
 using VitalsBridgeConnector.model;
+using VitalsBridge3.VitalsBridgeCommon;
 namespace VitalsBridgeConnector
 {
     /// <summary>

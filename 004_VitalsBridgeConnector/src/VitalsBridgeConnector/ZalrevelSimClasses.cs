@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using VitalsBridge3;
+using VitalsBridgeCommon = VitalsBridge3.VitalsBridgeCommon;
 using VitalsBridge3.VitalsBridgeCommon;
 using NLog;
 

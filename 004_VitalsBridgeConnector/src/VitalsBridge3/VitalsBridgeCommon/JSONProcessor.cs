@@ -7,7 +7,6 @@ using System.Text;
 
 using Newtonsoft.Json;
 
-using VBLogger;
 
 using VitalsBridge3.VitalsBridgeCommon.json;
 

@@ -183,7 +183,12 @@ namespace VitalsBridgeConnector.controller
         /// <summary>
 		/// Close the device connection immediately
 		/// </summary>
-        internal override async Task CloseConnection()
+        internal override async Task SendDisconnectMessage()
+        {
+            await SetupAndSendJSONMessage(new VitalsBridge3.VitalsBridgeCommon.Disconnect());
+        }
+
+        internal override async void CloseConnection()
         {
             // Send a disconnect notice, if possible
             if (Connected)

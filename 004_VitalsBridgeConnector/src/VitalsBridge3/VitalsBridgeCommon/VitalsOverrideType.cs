@@ -1,7 +1,7 @@
 namespace VitalsBridge3.VitalsBridgeCommon
 {
     // The oxygen override state
-    internal enum Spo2OverrideType 
+    internal enum VitalsOverrideType 
     {
         /// <summary>
         /// Negative values mark the two non-forcing states, distinct from Off and On.
