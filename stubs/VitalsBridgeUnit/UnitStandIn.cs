@@ -304,8 +304,11 @@ namespace VitalsBridgeUnit
                     List<JObject> states;
                     lock (savedStates)
                         states = savedStates.ToList();
-                    foreach (var state in states)
-                        Send("SavedState", state);
+                    for (var i = 0; i < states.Count; i++)
+                    {
+                        states[i]["index"] = i;
+                        Send("SavedState", states[i]);
+                    }
                     break;
                 case "ConfigDataRequest":
                     Send("ConfigData", new { defServoPos = 90, nbpRs = 10, nbpRd = 10, nbpPulseHt = 5, nbpPOffset = 0, co2ZeroBase = 100, co2AirZeroVal = 100, co2AirflowBase = 50, battCounts = BatteryCounts, t1Off = 0.0, t2Off = 0.0, spO2AutoThresh = 10, spO2SearchCntThresh = 5, spO2StableCntThresh = 5, spO2FilterAlpha = 0.5 });

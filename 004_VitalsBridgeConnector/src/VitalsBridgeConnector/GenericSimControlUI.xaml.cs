@@ -341,7 +341,7 @@ namespace VitalsBridgeConnector
                 NumericUpDown ctr2ndTypeValUpDown = Get2ndNumericUpDownForVitalsType(t);
                 if (ctr2ndTypeValUpDown != null)
                 {
-                    bool validValueChange = ImageCaptureValueChangeLimits.CheckIfChangeValid(t, (double)ctrTypeValUpDown.Value, val);
+                    bool validValueChange = ImageCaptureValueChangeLimits.CheckIfChangeValid(t, (double)ctr2ndTypeValUpDown.Value, val2);
                     if (validValueChange)
                     {
                         ctr2ndTypeValUpDown.Value = val2;

@@ -142,6 +142,10 @@ namespace VitalsBridge3.VitalsBridgeCommon
         /// </summary>
         internal static readonly IEqualityComparer<SavedState> DefaultComparer = new VitalsBridgeAppCommon.SavedStatesComparer();
 
+        /// <summary>
+        /// Position in the unit's list; -1 until the unit has it.
+        /// </summary>
+        [JsonProperty] internal int index = -1;
         [JsonProperty] internal string name = string.Empty;
         [JsonProperty] internal string description = string.Empty;
         [JsonProperty] internal VitalsData vitalsData = new VitalsData();
@@ -155,6 +159,7 @@ namespace VitalsBridge3.VitalsBridgeCommon
         {
             return new SavedState
             {
+                index = this.index,
                 name = this.name,
                 description = this.description,
                 vitalsData = this.vitalsData.DeepCopy(),
