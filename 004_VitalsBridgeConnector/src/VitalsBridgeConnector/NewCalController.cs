@@ -24,14 +24,19 @@ namespace VitalsBridgeConnector
             }
             else if (
                 calType == VitalsBridgeCommon.CalType.ABPSys ||
+                calType == VitalsBridgeCommon.CalType.PAPSys
+                )
+            {
+                calModel = new IBPSysCalModel(calName, calType);
+            }
+            else if (
                 calType == VitalsBridgeCommon.CalType.ABPDia ||
-                calType == VitalsBridgeCommon.CalType.PAPSys ||
                 calType == VitalsBridgeCommon.CalType.PAPDia ||
                 calType == VitalsBridgeCommon.CalType.CVP ||
                 calType == VitalsBridgeCommon.CalType.ICP
                 )
             {
-                calModel = new IBPCalModel(calName, calType);
+                calModel = new IBPDiaCalModel(calName, calType);
             }
             else if (calType == VitalsBridgeCommon.CalType.Toco)
             {
