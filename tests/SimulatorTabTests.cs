@@ -1,0 +1,112 @@
+using System.Linq;
+using LordaLor;
+using NetClientLib;
+using VitalsBridge3.VitalsBridgeCommon;
+using VitalsBridgeConnector;
+using Xunit;
+
+namespace VitalsBridge.Tests
+{
+	public class SimulatorTabTests
+	{
+		/// <summary>
+		/// The stand-in unit and simulator, joined as SimControlUI joins them: the manikin from ManikinFactory,
+		/// connected by ZalrevelSimConnectionController, forwarded by a started ZalrevelVitalsController.
+		/// </summary>
+		private sealed class Forwarding : System.IDisposable
+		{
+			internal readonly UnitSession Session = new UnitSession();
+			internal readonly SimulatorStandIn Simulator = new SimulatorStandIn();
+			internal readonly ZalrevelSimConnectionController SimConnCont;
+			internal readonly ZalrevelVitalsController VitalsCont;
+			internal int Disconnects;
+
+			internal Forwarding()
+			{
+				Simulator.Start();
+				var manikin = ManikinFactory.CreateManikin();
+				manikin.SetParameterListName(VitalsBridgeProperties.ZalrevelSDKName + "1");
+				manikin.Initialize();
+				SimConnCont = new ZalrevelSimConnectionController(manikin);
+				SimConnCont.ZalrevelSimDisconnectEvent += s => Disconnects++;
+				SimConnCont.ManualIPAddress = "127.0.0.1";
+				Assert.True(SimConnCont.PreviouslyConnected);
+				Assert.True(SimConnCont.ConnectAsync().Result);
+
+				var vitals = new ManualVitalsController(Session.CommCont);
+				vitals.Start();
+				VitalsCont = new ZalrevelVitalsController(manikin, Session.CommCont, vitals);
+				VitalsCont.ZalrevelSimPausedEvent += (s, e) => { };
+				VitalsCont.ZalrevelSimDisconnectEvent += s => { };
+				VitalsCont.InitializeParameters();
+				VitalsCont.Start();
+			}
+
+			internal bool UnitGotVitals(string field, int value) =>
+				Session.Unit.ReceivedOf("VitalsData").Any(v => (int)v[field] == value);
+
+			public void Dispose()
+			{
+				VitalsCont.Stop(true);
+				VitalsCont.Dispose();
+				Simulator.Stop();
+				Session.Dispose();
+			}
+		}
+
+		[Fact]
+		public void SimulatorVitalsReachTheUnit()
+		{
+			using (var f = new Forwarding())
+			{
+				UnitSession.WaitFor(() => f.UnitGotVitals("hr", 72));
+				f.Simulator.SetValue("heartRate", 118.4);
+				f.Simulator.SetValue("SAP", 95);
+				f.Simulator.SetValue("DAP", 55);
+				f.Simulator.SetValue("SaO2", 88);
+				f.Simulator.SetValue("RespiratoryRate", 22);
+				f.Simulator.SetValue("FeEndCO2", 0.06);
+				UnitSession.WaitFor(() => f.UnitGotVitals("hr", 118) && f.UnitGotVitals("sbp", 95) && f.UnitGotVitals("dbp", 55)
+					&& f.UnitGotVitals("spO2", 88) && f.UnitGotVitals("rr", 22) && f.UnitGotVitals("etCO2", 44));
+			}
+		}
+
+		[Fact]
+		public void SimulatorRhythmReachesTheUnit()
+		{
+			using (var f = new Forwarding())
+			{
+				Assert.Equal(ECGAutoRhythmType.Ignore, ZalrevelECGRhythmModel.GetECGAutoRhythm(99));
+				f.Simulator.SetValue("ecg", 3);
+				UnitSession.WaitFor(() => f.Session.Unit.ReceivedOf("ECGAutoRhythm").Any(r => (string)r["ecgAutoRhythm"] == "VentricularFibrillation"));
+			}
+		}
+
+		[Fact]
+		public void SimulatorWaveSamplesReachTheUnit()
+		{
+			using (var f = new Forwarding())
+			{
+				// As the Simulator tab's CO2 waveform box turns the simulator's CO2 wave on.
+				f.VitalsCont.UseZalrevelCO2Wave = true;
+				// 35 mmHg from 1000 ms to 2000 ms, a sample every 10 ms.
+				f.Simulator.SetValue("CO2TimeList", string.Join(";", Enumerable.Range(0, 101).Select(i => $"{1000 + i * 10}:196600")));
+				UnitSession.WaitFor(() => f.Session.Unit.ReceivedOf("WaveformData").Count > 0);
+				var wave = f.Session.Unit.ReceivedOf("WaveformData")[0];
+				Assert.Equal("CO2", (string)wave["waveType"]);
+				Assert.Equal(100, (int)wave["sampleIntervalMs"]);
+				Assert.Equal(new[] { 35, 35, 35, 35, 35 }, wave["samples"].Select(s => (int)s));
+			}
+		}
+
+		[Fact]
+		public void LosingTheSimulatorRaisesDisconnect()
+		{
+			using (var f = new Forwarding())
+			{
+				f.Simulator.Stop();
+				UnitSession.WaitFor(() => f.Disconnects == 1);
+			}
+		}
+	}
+}
