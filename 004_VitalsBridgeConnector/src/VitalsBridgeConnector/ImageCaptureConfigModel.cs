@@ -41,6 +41,7 @@ namespace VitalsBridgeConnector
                 // If the file is missing, the read below throws and a new empty dictionary is
                 // used.
                 fn = Path.Combine(personalFolderPath, "VitalsBridge_Connector", FILE_NAME);
+                Directory.CreateDirectory(Path.GetDirectoryName(fn));
                 logger.Info("Image Capture Data serialized at: {0}", fn);
             }
             catch

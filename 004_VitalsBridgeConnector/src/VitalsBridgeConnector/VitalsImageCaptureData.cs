@@ -55,11 +55,11 @@ namespace VitalsBridgeConnector
         /// capture makes deserialization throw. Parameters bind to the JSON properties by name.
         /// </summary>
         [JsonConstructor]
-        internal VitalsImageCaptureData(VitalsImageCaptureType type, int top, int left, int width, int height)
+        internal VitalsImageCaptureData(VitalsImageCaptureType vitalsType, int top, int left, int width, int height)
         {
             try
             {
-                this.VitalsType = type;
+                this.VitalsType = vitalsType;
                 this.Top = top;
                 this.Left = left;
                 this.Width = width;
@@ -290,9 +290,8 @@ namespace VitalsBridgeConnector
 
             // Init the dictionary that will record pixel values and their counts.
             Dictionary<int, int> pixelValuesFrequency = new Dictionary<int, int>();
-            // Keys cover only 0 to 254, so border pixels of 255 are not counted and 255 is never
-            // returned.
-            for (int i = 0; i < 255; ++i)
+            // Keys cover every grayscale value, 0 to 255.
+            for (int i = 0; i <= 255; ++i)
             {
                 pixelValuesFrequency.Add(i, 0);
             }   // for
@@ -308,7 +307,7 @@ namespace VitalsBridgeConnector
 
             // Find the pixel value most frequently recorded.
             int backgroundCandidate = 0, backgroundCandidateCount = 0;
-            for (int j = 0; j < 255; ++j)
+            for (int j = 0; j <= 255; ++j)
             {
                 // Strict greater-than keeps the lowest value on a tie. If no sample was counted,
                 // the result is 0.
