@@ -294,7 +294,7 @@ namespace VitalsBridgeUnit
                 case "StatusRequest":
                     Send("StatusData", new { name = Name, serialID = SerialID, version = Version, pluggedIn = PluggedIn, battLvlCnts = BatteryCounts, battLvlPerc = -1 });
                     if ((bool?)message["requestNetworkStatus"] == true)
-                        Send("NetworkStatusData", new { ssid = "", ipAddress = "127.0.0.1", otherStatus = "Ethernet" });
+                        Send("NetworkStatusData", new { ssid = "", ipAddress = "127.0.0.1", otherStatus = 0 });
                     break;
                 case "CalListRequest":
                     var type = (int)message["CalibType"];

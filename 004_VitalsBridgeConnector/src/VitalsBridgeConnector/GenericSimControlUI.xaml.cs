@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using VitalsBridge3.VitalsBridgeCommon;
-using static VitalsBridge3.VitalsBridgeCommon.VitalsBridgeCommon;
 
 namespace VitalsBridgeConnector
 {

@@ -3,6 +3,7 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using VitalsBridge3.VitalsBridgeCommon;
+using CO2ShapeTypeFromUI = VitalsBridge3.VitalsBridgeCommon.CO2ShapeType;
 
 namespace VitalsBridgeConnector
 {
@@ -353,7 +354,7 @@ namespace VitalsBridgeConnector
                         CO2ShapeTypeFromUI uiShape = vbCont.CurrCO2Shape;
                         // Only shapes from 0 to Flat have a combo item; any other value leaves the
                         // selection unchanged.
-                        if (uiShape >= 0 && uiShape <= CO2ShapeTypeFromUI.Flat)
+                        if (uiShape >= 0 && uiShape <= CO2ShapeTypeFromUI.SevereObstruction)
                         {
                             CO2ShapeCB.SelectedIndex = (int)uiShape;
                         }

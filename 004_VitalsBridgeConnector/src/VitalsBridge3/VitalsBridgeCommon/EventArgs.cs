@@ -320,12 +320,12 @@ namespace VitalsBridge3.VitalsBridgeCommon
     /// </summary>
     internal class TocoConfigEventArgs : EventArgs
     {
-        internal TocoConfigEventArgs(TocoConfigData config)
+        internal TocoConfigEventArgs(TocoConfigData tocoConfData)
         {
-            Config = config;
+            TocoConfData = tocoConfData;
         }
 
-        internal TocoConfigData Config { get; }
+        internal TocoConfigData TocoConfData { get; }
     }
 
     /// <summary>
@@ -346,12 +346,12 @@ namespace VitalsBridge3.VitalsBridgeCommon
     /// </summary>
     internal class NIBPDataEventArgs : EventArgs
     {
-        internal NIBPDataEventArgs(NIBPData data)
+        internal NIBPDataEventArgs(NIBPData nibpData)
         {
-            Data = data;
+            NibpData = nibpData;
         }
 
-        internal NIBPData Data { get; }
+        internal NIBPData NibpData { get; }
     }
 
     /// <summary>
@@ -467,14 +467,17 @@ namespace VitalsBridge3.VitalsBridgeCommon
         internal NewCalEventArgs(CalType calibType, float calSetValue, int ptNum, bool calIsComplete, string msg)
         {
             CalibType = calibType;
-            CalSetValue = calSetValue;
+            CalSetValue = (int)calSetValue;
             PtNum = ptNum;
             CalIsComplete = calIsComplete;
             Msg = msg;
         }
 
         internal CalType CalibType { get; }
-        internal float CalSetValue { get; }
+        /// <summary>
+        /// The value to set next; below 0 at the end (-2 when the calibration failed).
+        /// </summary>
+        internal int CalSetValue { get; }
         internal int PtNum { get; }
         internal bool CalIsComplete { get; }
         internal string Msg { get; }
@@ -487,7 +490,7 @@ namespace VitalsBridge3.VitalsBridgeCommon
             get
             {
                 var vitals = new VitalsData();
-                var value = (int)CalSetValue;
+                var value = CalSetValue;
                 switch (CalibType)
                 {
                     case CalType.SpO2: vitals.spO2Ratio = CalSetValue; break;

@@ -32,7 +32,10 @@ namespace VitalsBridge3.VitalsBridgeCommon
     {
         [JsonProperty] internal string ssid = string.Empty;
         [JsonProperty] internal string ipAddress = string.Empty;
-        [JsonProperty] internal string otherStatus = string.Empty;
+        /// <summary>
+        /// Number of characters of the Wi-Fi password.
+        /// </summary>
+        [JsonProperty] internal int otherStatus = -1;
     }
 
     /// <summary>
@@ -127,9 +130,10 @@ namespace VitalsBridge3.VitalsBridgeCommon
     /// </summary>
     internal class NIBPData
     {
-        [JsonProperty] internal int sbp = -1;
-        [JsonProperty] internal int dbp = -1;
-        [JsonProperty] internal int mbp = -1;
+        /// <summary>
+        /// Pressure in the cuff.
+        /// </summary>
+        [JsonProperty] internal int cuffPress = -1;
     }
 
     /// <summary>
