@@ -54,6 +54,7 @@ namespace VitalsBridgeConnector
         private System.Timers.Timer transitionTimer;
         private SavedStateTransitionModel transition;
         private SavedState selectedState;
+        private bool selectFirst;
 
         internal SavedStatesController(ManualVitalsController vitalsCont, CommController commCont)
         {
@@ -86,8 +87,6 @@ namespace VitalsBridgeConnector
                 await commCont.SetupAndSendJSONMessage(new SavedStateListRequest());
             }
         }
-
-        private bool selectFirst;
 
         public void Dispose()
         {
