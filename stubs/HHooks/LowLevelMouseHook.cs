@@ -24,12 +24,10 @@ namespace H.Hooks
 
         public event EventHandler<MouseEventArgs> Down;
 
-        public bool IsStarted { get; private set; }
+        public void Start() { }
 
-        public void Start() { IsStarted = true; }
+        public void Stop() { }
 
-        public void Stop() { IsStarted = false; }
-
-        public void Dispose() { Stop(); }
+        public void Dispose() { }
     }
 }

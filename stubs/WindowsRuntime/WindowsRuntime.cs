@@ -14,14 +14,12 @@ namespace Windows.Storage.Streams
     /// <summary>A block of bytes.</summary>
     public interface IBuffer
     {
-        uint Length { get; }
     }
 
     internal class ByteBuffer : IBuffer
     {
         internal readonly byte[] Bytes;
         internal ByteBuffer(byte[] bytes) { Bytes = bytes ?? new byte[0]; }
-        public uint Length => (uint)Bytes.Length;
     }
 }
 
@@ -68,9 +66,6 @@ namespace Windows.Devices.Bluetooth
     /// <summary>A Bluetooth LE device; none can be reached here.</summary>
     public class BluetoothLEDevice : IDisposable
     {
-        public string DeviceId { get; private set; }
-        public string Name { get; private set; }
-        public ulong BluetoothAddress { get; private set; }
         public BluetoothConnectionStatus ConnectionStatus => BluetoothConnectionStatus.Disconnected;
 
         /// <summary>The device at that address, or null when none answers (always, with no adapter).</summary>
@@ -102,9 +97,8 @@ namespace Windows.Devices.Bluetooth.Advertisement
     public class BluetoothLEAdvertisementWatcher
     {
         public event EventHandler<BluetoothLEAdvertisementReceivedEventArgs> Received;
-        public bool Started { get; private set; }
-        public void Start() { Started = true; }
-        public void Stop() { Started = false; }
+        public void Start() { }
+        public void Stop() { }
     }
 }
 

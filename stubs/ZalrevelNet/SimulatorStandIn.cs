@@ -83,9 +83,6 @@ namespace NetClientLib
         /// <summary>Errors the clients reported, as "client: text".</summary>
         public List<string> Errors { get; } = new List<string>();
 
-        /// <summary>Names of the event parameters clients triggered, in order.</summary>
-        public List<string> Triggered { get; } = new List<string>();
-
         /// <summary>Makes the simulator discoverable and open for connections.</summary>
         public void Start()
         {
@@ -196,8 +193,6 @@ namespace NetClientLib
 
         internal void Trigger(string name)
         {
-            lock (Triggered)
-                Triggered.Add(name);
             if (name == "Pause Simulation")
                 SetValue("Pause Simulation", "1");
             else if (name == "Start Simulation")
