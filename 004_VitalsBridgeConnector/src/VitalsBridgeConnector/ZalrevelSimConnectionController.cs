@@ -314,7 +314,7 @@ namespace VitalsBridgeConnector
         /// <param name="obj">not currently used</param>
         private void HandleLostConnectionToZalrevelSim(bool obj)
         {
-            // Logs the loss and reports it; no reconnect is started here.
+            // Only logs the loss. No reconnect is started here.
             if (!string.IsNullOrEmpty(SelectedSimulator))
             {
                 ZalrevelSimConnectionController.logger.Warn("Lost connection to Zalrevel Simulator {0}", SelectedSimulator);
@@ -323,7 +323,6 @@ namespace VitalsBridgeConnector
             {
                 ZalrevelSimConnectionController.logger.Warn("Lost connection to Zalrevel Simulator");
             }
-            ZalrevelSimDisconnectEvent?.Invoke(this);
         }
 
         public bool SelectZalrevelSimulator(string simulatorToSelect)
