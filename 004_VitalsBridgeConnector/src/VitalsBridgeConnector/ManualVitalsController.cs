@@ -21,7 +21,7 @@ namespace VitalsBridgeConnector
             abpZeroState = IBPZeroStateType.NotZeroing, papZeroState = IBPZeroStateType.NotZeroing,
             cvpZeroState = IBPZeroStateType.NotZeroing, auxZeroState = IBPZeroStateType.NotZeroing
         };
-        private readonly VitalsOverride currOverrides = VitalsOverride.GetInstance(VitalsOverrideType.None, IBPZeroStateType.NotZeroing);
+        private readonly VitalsOverride currOverrides = VitalsOverride.GetInstance(VitalsOverrideType.On, IBPZeroStateType.NotZeroing);
         private readonly ECGAutoRhythm currECG = new ECGAutoRhythm
         {
             ecgAutoRhythm = ECGAutoRhythmType.Sinus, extraSystoleType = ECGExtraSystoleType.None, extraSystoleFreq = 0, compressionRate = 0
@@ -33,7 +33,7 @@ namespace VitalsBridgeConnector
         internal ManualVitalsController(CommController commCont)
         {
             CommCont = commCont;
-            currOverrides.nibpOverride = currOverrides.fhrOverride = currOverrides.pcwpOverride = VitalsOverrideType.None;
+            currOverrides.nibpOverride = currOverrides.fhrOverride = currOverrides.pcwpOverride = VitalsOverrideType.On;
         }
 
         internal CommController CommCont { get; }
