@@ -14,23 +14,30 @@ namespace VitalsBridge.Tests
 		{
 			using (var session = new UnitSession())
 			{
-				CalList lastList = null;
-				JSONProcessor.CalListEventHandler handler = (s, e) => lastList = e.CalibList;
+				var lists = new List<CalList>();
+				JSONProcessor.CalListEventHandler handler = (s, e) => { lock (lists) lists.Add(e.CalibList); };
+				CalList Reply(int i) { lock (lists) return lists.Count > i ? lists[i] : null; }
+				// Subscribed after the controller's own handler, so a list seen here is already taken in by it.
+				var cal = new CalController(session.CommCont);
 				JSONProcessor.Instance.CalListEvent += handler;
 				try
 				{
-					var cal = new CalController(session.CommCont);
 					Assert.Equal("", cal.SelectedCal(CalType.SpO2));
 					Assert.True(cal.RequestCalList(CalType.SpO2).Result);
-					UnitSession.WaitFor(() => lastList != null);
-					Assert.Equal(new[] { "Factory SpO2" }, lastList.calList);
+					UnitSession.WaitFor(() => Reply(0) != null);
+					Assert.Equal(new[] { "Factory SpO2" }, Reply(0).calList);
 					Assert.Equal("Factory SpO2", cal.SelectedCal(CalType.SpO2));
 
+					// The unit handles each message in turn, so each list reply follows the step before it.
 					session.CommCont.SetupAndSendJSONMessage(new CalData { calName = "Bench", calType = CalType.SpO2 }).Wait();
 					Assert.True(cal.SelectCal(CalType.SpO2, "Factory SpO2").Result);
-					UnitSession.WaitFor(() => session.Unit.SelectedCalibration((int)CalType.SpO2) == "Factory SpO2");
+					UnitSession.WaitFor(() => Reply(1) != null);
+					Assert.Equal(new[] { "Factory SpO2", "Bench" }, Reply(1).calList);
+					Assert.Equal("Factory SpO2", session.Unit.SelectedCalibration((int)CalType.SpO2));
 					Assert.True(cal.RemoveCal(CalType.SpO2, "Bench").Result);
-					UnitSession.WaitFor(() => lastList.calList.Count == 1 && cal.SelectedCal(CalType.SpO2) == "Factory SpO2");
+					UnitSession.WaitFor(() => Reply(2) != null);
+					Assert.Equal(new[] { "Factory SpO2" }, Reply(2).calList);
+					Assert.Equal("Factory SpO2", cal.SelectedCal(CalType.SpO2));
 					Assert.Equal(new[] { "Factory SpO2" }, session.Unit.CalibrationNames((int)CalType.SpO2));
 				}
 				finally

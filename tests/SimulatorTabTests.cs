@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using LordaLor;
 using NetClientLib;
 using VitalsBridge3.VitalsBridgeCommon;
@@ -17,18 +20,27 @@ namespace VitalsBridge.Tests
 		{
 			internal readonly UnitSession Session = new UnitSession();
 			internal readonly SimulatorStandIn Simulator = new SimulatorStandIn();
-			internal readonly ZalrevelSimConnectionController SimConnCont;
-			internal readonly ZalrevelVitalsController VitalsCont;
-			internal int Disconnects;
+			/// <summary>The senders of each simulator-lost report, from both controllers SimControlUI subscribes.</summary>
+			internal readonly List<object> Disconnects = new List<object>();
+			internal ZalrevelSimConnectionController SimConnCont;
+			internal ZalrevelVitalsController VitalsCont;
 
 			internal Forwarding()
 			{
 				Simulator.Start();
+				Link();
+			}
+
+			/// <summary>
+			/// As SimControlUI.StartSimController with no interface or controllers left: new ones, connected.
+			/// </summary>
+			private void Link()
+			{
 				var manikin = ManikinFactory.CreateManikin();
 				manikin.SetParameterListName(VitalsBridgeProperties.ZalrevelSDKName + "1");
 				manikin.Initialize();
 				SimConnCont = new ZalrevelSimConnectionController(manikin);
-				SimConnCont.ZalrevelSimDisconnectEvent += s => Disconnects++;
+				SimConnCont.ZalrevelSimDisconnectEvent += Report;
 				SimConnCont.ManualIPAddress = "127.0.0.1";
 				Assert.True(SimConnCont.PreviouslyConnected);
 				Assert.True(SimConnCont.ConnectAsync().Result);
@@ -37,9 +49,39 @@ namespace VitalsBridge.Tests
 				vitals.Start();
 				VitalsCont = new ZalrevelVitalsController(manikin, Session.CommCont, vitals);
 				VitalsCont.ZalrevelSimPausedEvent += (s, e) => { };
-				VitalsCont.ZalrevelSimDisconnectEvent += s => { };
+				VitalsCont.ZalrevelSimDisconnectEvent += Report;
 				VitalsCont.InitializeParameters();
 				VitalsCont.Start();
+			}
+
+			private void Report(object sender)
+			{
+				lock (Disconnects)
+					Disconnects.Add(sender);
+			}
+
+			internal bool Reported(object sender)
+			{
+				lock (Disconnects)
+					return Disconnects.Contains(sender);
+			}
+
+			/// <summary>
+			/// The simulator stops and starts again; the lost link is dropped as SimControlUI.HandleZalrevelSimDisconnectEvent
+			/// drops it (its connection controller's Disconnect needs WPF), and a new one made.
+			/// </summary>
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			internal WeakReference LoseAndRelink()
+			{
+				Simulator.Stop();
+				UnitSession.WaitFor(() => Reported(VitalsCont));
+				VitalsCont.Stop(true);
+				VitalsCont.Dispose();
+				SimConnCont.ZalrevelSimDisconnectEvent -= Report;
+				var old = new WeakReference(SimConnCont);
+				Simulator.Start();
+				Link();
+				return old;
 			}
 
 			internal bool UnitGotVitals(string field, int value) =>
@@ -105,7 +147,24 @@ namespace VitalsBridge.Tests
 			using (var f = new Forwarding())
 			{
 				f.Simulator.Stop();
-				UnitSession.WaitFor(() => f.Disconnects == 1);
+				UnitSession.WaitFor(() => f.Reported(f.VitalsCont));
+				lock (f.Disconnects)
+					Assert.Single(f.Disconnects);
+			}
+		}
+
+		[Fact]
+		public void OldControllersFinalizerLeavesTheNewSimulatorLink()
+		{
+			using (var f = new Forwarding())
+			{
+				var old = f.LoseAndRelink();
+				GC.Collect();
+				GC.WaitForPendingFinalizers();
+				Assert.False(old.IsAlive);
+				f.Simulator.SetValue("heartRate", 118.4);
+				UnitSession.WaitFor(() => f.UnitGotVitals("hr", 118));
+				Assert.False(f.Reported(f.VitalsCont));
 			}
 		}
 	}

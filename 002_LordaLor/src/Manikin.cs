@@ -15,6 +15,8 @@ namespace LordaLor
         private readonly NetClientManager client = NetClientManager.sGet();
         private readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
         private string parameterListName;
+        /// <summary>The manikin that made the shared client's current connection; only it answers for it.</summary>
+        private static Manikin connectedManikin;
 
         public Manikin(bool baseboard)
         {
@@ -23,7 +25,7 @@ namespace LordaLor
 
         public bool IsConnected
         {
-            get { return client.isConnected(); }
+            get { return connectedManikin == this && client.isConnected(); }
         }
 
         public ISimulationLog SimulationLog { get; private set; }
@@ -60,14 +62,21 @@ namespace LordaLor
         public bool Connect(string ip, Action<bool> connectionLost)
         {
             ResetParameters();
-            if (!client.connect(ip, connectionLost))
+            connectedManikin = this;
+            if (!client.connect(ip, lost => { if (connectedManikin == this) connectedManikin = null; connectionLost?.Invoke(lost); }))
+            {
+                connectedManikin = null;
                 return false;
+            }
             SimulationLog = new SimulationLog(this);
             return true;
         }
 
         public void Disconnect()
         {
+            if (connectedManikin != this)
+                return;
+            connectedManikin = null;
             client.disconnect();
         }
 
