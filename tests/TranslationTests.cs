@@ -31,11 +31,13 @@ namespace VitalsBridge.Tests
 		public void EventTranslatesThroughEventStandardAndItsResx()
 		{
 			var session = French();
-			var xml = "<Events><Event><ZalrevelEventId>Zalrevel.Event.Airway.Tube</ZalrevelEventId><Alias>PatientTube</Alias></Event></Events>";
+			var xml = "<Events><Event><ZalrevelEventId>Zalrevel.Event.Airway.Tube</ZalrevelEventId><Alias>PatientTube</Alias></Event><Event><ZalrevelEventId>Zalrevel.Event.Airway.Mask</ZalrevelEventId><Alias>PatientMask</Alias></Event></Events>";
 			Translator.AddEventStandard(session, "Std.3.2.xml", new MemoryStream(Encoding.UTF8.GetBytes(xml)));
-			session.AddEventStandardTranslationResource("Std.3.2.fr-FR.resx", Resx("PatientTube", "Tube du patient"));
+			// An empty value followed by a comment is no translation.
+			session.AddEventStandardTranslationResource("Std.3.2.fr-FR.resx", Resx("PatientTube", "Tube du patient", "PatientMask\"><value /><comment>draft</comment></data><data name=\"x", ""));
 
 			Assert.Equal("Tube du patient", Translator.TranslateEvent("Zalrevel.Event.Airway.Tube", false, "Std.3.2", session));
+			Assert.Equal("PatientMask", Translator.TranslateEvent("Zalrevel.Event.Airway.Mask", false, "Std.3.2", session));
 			// With no translation the visible fallback is the standard's alias.
 			Translator.SetWantedCultureFromString(session, "de");
 			Assert.Equal("PatientTube", Translator.TranslateEvent("Zalrevel.Event.Airway.Tube", false, "Std.3.2", session));
@@ -90,6 +92,34 @@ namespace VitalsBridge.Tests
 			Assert.Equal("Bonjour", Translator.TranslateSession("Hello", false, null, session));
 			Assert.Equal("en-us", Translator.SetWantedCultureFromString(session, "us"));
 			Assert.Equal("en-US", session.LookupLanguage.Name);
+			Assert.Equal("en", Translator.SetWantedCultureFromString(session, "not a culture"));
+			Assert.Equal("en", session.LookupLanguage.Name);
+		}
+
+		[Fact]
+		public void ScenarioFilesAreFoundAndLoadedByName()
+		{
+			var tree = new[] { "Pkg\\EventStandards\\Std.xml", "Pkg\\EventStandards\\Std.fr-FR.resx", "Std.xml", "Pkg\\Scenario.resx", "Pkg\\Scenario.fr-FR.resx" };
+			Assert.Equal(new[] { tree[0] }, SessionTranslationData.FindEventStandardFiles(tree));
+			Assert.Equal(new[] { tree[1] }, SessionTranslationData.FindEventStandardTranslations(tree, tree[0]));
+			Assert.Equal(new[] { tree[3], tree[4] }, SessionTranslationData.FindTranslationFiles(tree));
+
+			var session = French();
+			session.AddTranslationResource(tree[3], Resx("Hello", "Hello"));
+			session.AddTranslationResource(tree[4], Resx("Hello", "Bonjour", "Draft\"><value></value><comment>note</comment></data><data name=\"x", ""));
+			Assert.Equal("Bonjour", Translator.TranslateSession("Hello", false, null, session));
+			Assert.Equal("Draft", Translator.TranslateSession("Draft", false, null, session));
+			string text = "fallback";
+			Assert.False(session.TryTranslate("Missing", null, ref text));
+			Assert.Equal("fallback", text);
+		}
+
+		[Fact]
+		public void XmlTextNodesAreTranslatedInPlace()
+		{
+			var session = French();
+			Translator.AddSessionResource(session, new CultureInfo("fr"), Resx("Name", "Nom"));
+			Assert.Equal("<Form><Title>Nom</Title><Name>x</Name></Form>", Translator.TranslateXml("<Form><Title>Name</Title><Name>x</Name></Form>", session: session));
 		}
 
 		[Fact]

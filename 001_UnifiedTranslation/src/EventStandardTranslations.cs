@@ -104,9 +104,17 @@ namespace UnifiedTranslation
                             else if (reader.Name.Equals("value", StringComparison.CurrentCultureIgnoreCase) && key != null && !getDataValues)
                             {
                                 // Only the first value element after a data element arms the
-                                // capture; since getDataValues is false here, this always sets it
-                                // to true.
-                                getDataValues = !getDataValues;
+                                // capture, and an empty one does not arm it.
+                                getDataValues = !reader.IsEmptyElement;
+                            }
+                            break;
+
+                        case XmlNodeType.EndElement:
+                            // The capture ends with its value element, so text after an empty
+                            // value, such as a comment, is never stored as the translation.
+                            if (reader.Name.Equals("value", StringComparison.CurrentCultureIgnoreCase))
+                            {
+                                getDataValues = false;
                             }
                             break;
 

@@ -219,8 +219,8 @@ namespace UnifiedTranslation
             // Last '.' divider
             int last = noExtension.LastIndexOf('.');
 
-            // Language culture
-            CultureInfo language = new CultureInfo(noExtension.Substring(last + 1));
+            // Language culture; a neutral file with no language part holds invariant resources
+            CultureInfo language = last < 0 ? CultureInfo.InvariantCulture : new CultureInfo(noExtension.Substring(last + 1));
 
             // Add in a language based dictionary for these resources
             Dictionary<string, string> resources = new Dictionary<string, string>();
@@ -253,7 +253,14 @@ namespace UnifiedTranslation
                             }
                             else if (reader.Name.Equals("value", StringComparison.CurrentCultureIgnoreCase) && key != null && !getDataValues)
                             {
-                                getDataValues = !getDataValues;
+                                getDataValues = !reader.IsEmptyElement;
+                            }
+                            break;
+
+                        case XmlNodeType.EndElement:
+                            if (reader.Name.Equals("value", StringComparison.CurrentCultureIgnoreCase))
+                            {
+                                getDataValues = false;
                             }
                             break;
 
@@ -348,10 +355,11 @@ namespace UnifiedTranslation
                 }
             }
 
-            // Now try the resources from the scenario
-            if (scenarioResources.ContainsKey(culture.TwoLetterISOLanguageName) && scenarioResources[culture.TwoLetterISOLanguageName].TryGetValue(key, out value))
+            // Now try the resources from the scenario; on a miss the caller's value is left alone
+            string scenarioValue;
+            if (scenarioResources.ContainsKey(culture.TwoLetterISOLanguageName) && scenarioResources[culture.TwoLetterISOLanguageName].TryGetValue(key, out scenarioValue))
             {
-                // Leave the value reference alone
+                value = scenarioValue;
                 return true;
             }
             return false;
@@ -368,8 +376,8 @@ namespace UnifiedTranslation
             foreach (var file in directoryTree)
             {
                 // Only the parent folder is checked, using backslash paths. A path with no
-                // backslash gives null here and throws on Equals.
-                if (GetLastDirectory(file).Equals("EventStandards", StringComparison.CurrentCultureIgnoreCase) &&
+                // backslash has no parent folder and is skipped.
+                if (string.Equals(GetLastDirectory(file), "EventStandards", StringComparison.CurrentCultureIgnoreCase) &&
                     file.EndsWith(".xml", StringComparison.CurrentCultureIgnoreCase))
                 {
                     found.Add(file);
@@ -389,15 +397,15 @@ namespace UnifiedTranslation
             var found = new List<string>();
             foreach (var file in directoryTree)
             {
-                if (GetLastDirectory(file).Equals("EventStandards", StringComparison.CurrentCultureIgnoreCase) &&
+                if (string.Equals(GetLastDirectory(file), "EventStandards", StringComparison.CurrentCultureIgnoreCase) &&
                     file.EndsWith(".resx", StringComparison.CurrentCultureIgnoreCase))
                 {
                     // Break the file into parts
                     string eventStandardName = GetFileNameWithoutExtension(eventStandardFile);
                     string possibleResxName = GetFileNameWithoutExtension(file);
-                    // A prefix match that must be longer, so "Std.fr-FR" matches "Std" but so
-                    // would "Std2.fr-FR"; the standard's own name alone is excluded.
-                    if (possibleResxName.Length > eventStandardName.Length && possibleResxName.StartsWith(eventStandardName, StringComparison.CurrentCultureIgnoreCase))
+                    // A prefix match up to a '.', so "Std.fr-FR" matches "Std" but "Std2.fr-FR"
+                    // does not; the standard's own name alone is excluded.
+                    if (possibleResxName.Length > eventStandardName.Length && possibleResxName.StartsWith(eventStandardName + ".", StringComparison.CurrentCultureIgnoreCase))
                     {
                         found.Add(file);
                     }

@@ -500,6 +500,8 @@ namespace UnifiedTranslation
             }
             catch (Exception)
             {
+                // A missing or unknown language falls back to "en", as an empty one does.
+                languageToUse = "en";
                 if (scenarioTranslations != null)
                 {
                     scenarioTranslations.LookupLanguage = new CultureInfo(languageToUse);
@@ -545,13 +547,14 @@ namespace UnifiedTranslation
                                 if (tags == null || tags.Contains(propertyNodeName))
                                 {
                                     string translated = Translate(reader.Value, false, alias, session);
-                                    // Text is replaced only from the current element onwards. The
-                                    // whole document is then patched by replacing that tail
-                                    // string. Every occurrence of the value after the offset is
-                                    // replaced, not just this node's text.
-                                    string toChange = xmlDataString.Substring(insertCharOffset);
-                                    string replaced = toChange.Replace(reader.Value, translated);
-                                    xmlDataString = xmlDataString.Replace(toChange, replaced);
+                                    // Only this node's text is replaced: the first occurrence of
+                                    // its raw (escaped) form after the current element's start tag.
+                                    string rawValue = EscapeXmlText(reader.Value);
+                                    int textStart = xmlDataString.IndexOf(rawValue, xmlDataString.IndexOf('>', Math.Max(insertCharOffset, 0)) + 1);
+                                    if (textStart >= 0)
+                                    {
+                                        xmlDataString = xmlDataString.Substring(0, textStart) + EscapeXmlText(translated) + xmlDataString.Substring(textStart + rawValue.Length);
+                                    }
                                 }
                             }
                             break;
@@ -559,6 +562,11 @@ namespace UnifiedTranslation
                 }
             }
             return xmlDataString;
+        }
+
+        private static string EscapeXmlText(string text)
+        {
+            return text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
         }
 
         /// <summary>
@@ -645,9 +653,9 @@ namespace UnifiedTranslation
             {
                 translation = Translate(manikinKey, shortVersion, alias, session);
             }
-            // Translate returns the key itself on a miss, so comparing the result with the key is
-            // how a miss is detected.
-            if (translation.Length == 0 || translation == manikinKey)
+            // Translate returns the key itself, or the alias when one is given, on a miss, so
+            // comparing the result with those is how a miss is detected.
+            if (translation.Length == 0 || translation == manikinKey || (alias != null && translation == alias))
             {
                 translation = Translate(key, shortVersion, alias, session);
             }
