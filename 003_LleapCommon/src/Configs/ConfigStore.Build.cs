@@ -39,7 +39,7 @@ namespace Lleap.Common.Configs
 				_logger($"ConfigStore building {typeof(TSettingsInterface).Name}");
 				// Reading each property here runs the full source lookup and expands values, so
 				// every setting is resolved once at build time.
-				foreach (var prop in retVal.GetType().GetProperties())
+				foreach (var prop in typeof(TSettingsInterface).GetProperties())
 				{
 					var propAttrs = prop.GetCustomAttributes(typeof(OptionAttribute), true);
 					// The alias is logged because it is the key actually searched in all sources.
