@@ -124,6 +124,13 @@ namespace VitalsBridge.Tests
 				Assert.Contains("Positive or zero ratio difference", end.Msg);
 				System.Threading.Thread.Sleep(300);
 				Assert.Null(session.Unit.CalibrationData("Bad SpO2"));
+
+				// Readings that never reach the top of the range fail at the lowest ratio.
+				ratios.Clear();
+				end = RunCalibration(session, "Low SpO2", CalType.SpO2, ratio => ratios.Count < 20 ? 96 - (int)ratio / 4 : throw new Exception("no end"), ratios);
+				Assert.Equal(5, ratios.Last());
+				Assert.Equal(-2, end.CalSetValue);
+				Assert.Contains("\"Low SpO2\" failed", end.Msg);
 			}
 		}
 	}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
 using System.Threading;
 using System.Windows.Forms;
 using VitalsBridge3.VitalsBridgeCommon;
@@ -130,6 +131,18 @@ namespace VitalsBridge.Tests
 			// Temperature keeps its decimal point.
 			Assert.True(Images2TextUtils.TryGetOneValue("37.2°C", out var t));
 			Assert.Equal(37.2, t);
+			// ... whatever the machine's locale: in German '.' groups thousands.
+			var culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				Assert.True(Images2TextUtils.TryGetOneValue("37.2°C", out t));
+				Assert.Equal(37.2, t);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
 			// Two values: a slash read as a digit is cut at the fourth character; a leading 1 read from a
 			// bracket is dropped.
 			Assert.True(Images2TextUtils.TryGetTwoValues("130125", out var sys, out var dia));

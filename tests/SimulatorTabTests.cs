@@ -142,6 +142,48 @@ namespace VitalsBridge.Tests
 		}
 
 		[Fact]
+		public void WaveBufferReadsJitteredChunkEndsAndDropsUnreadableChunks()
+		{
+			var model = new ZalrevelWaveModel(WaveType.CO2, 50);
+			var chunks = new List<List<int>>();
+			model.ZalrevelWaveModelEvent += (s, t, samples) => chunks.Add(samples);
+			List<KeyValuePair<int, int>> Samples(int from, int to, int skip, int moved) => Enumerable.Range(0, (to - from) / 10 + 1)
+				.Select(i => from + i * 10).Where(ms => ms != skip).Select(ms => new KeyValuePair<int, int>(ms == moved ? ms + 1 : ms, 196600)).ToList();
+
+			// The first chunk ends at 1500, which comes 1 ms late.
+			Assert.True(System.Threading.Tasks.Task.Run(() => model.AddWaveData(Samples(1000, 2000, -1, 1500))).Wait(5000));
+			Assert.Equal(new[] { 35, 35, 35, 35, 35 }, Assert.Single(chunks));
+			// The next chunk's end (2010) is missing: it is dropped and the one after it is read.
+			Assert.True(System.Threading.Tasks.Task.Run(() => model.AddWaveData(Samples(2010, 3000, 2010, -1))).Wait(5000));
+			Assert.Equal(2, chunks.Count);
+		}
+
+		[Fact]
+		public void ConnectFallsBackToTheListedSimulatorWhenTheStoredOneIsGone()
+		{
+			var simulator = new SimulatorStandIn();
+			simulator.Start();
+			var manikin = ManikinFactory.CreateManikin();
+			try
+			{
+				manikin.SetParameterListName(VitalsBridgeProperties.ZalrevelSDKName + "2");
+				manikin.Initialize();
+				var simConnCont = new ZalrevelSimConnectionController(manikin);
+				simConnCont.ManualIPAddress = "127.0.0.2";
+				Assert.False(simConnCont.ConnectAsync().Result);
+				// As the search lists the running simulator and the user picks it.
+				simConnCont.ZalrevelSimConnList.Add("Stand-in (127.0.0.1)");
+				Assert.True(simConnCont.SelectZalrevelSimulator("Stand-in (127.0.0.1)"));
+				Assert.True(simConnCont.ConnectAsync().Result);
+			}
+			finally
+			{
+				manikin.Disconnect();
+				simulator.Stop();
+			}
+		}
+
+		[Fact]
 		public void LosingTheSimulatorRaisesDisconnect()
 		{
 			using (var f = new Forwarding())

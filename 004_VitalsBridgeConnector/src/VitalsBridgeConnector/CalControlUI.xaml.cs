@@ -113,19 +113,20 @@ namespace VitalsBridgeConnector {
                 }
             });
             // The list has to be filled on the dispatcher before an item is selected; the short
-            // delay lets the ListBox take up the new items first.
+            // delay lets the ListBox take up the new items first, and the selection runs on the
+            // dispatcher as well.
             await Task.Delay(40);
-            // select top item if not selected
-            if (e.CalibList.selectedCal == string.Empty) {
-                CalListBox.SelectedIndex = 0;
-                // this should trigger the CalSelectButton_Click as if the selection was done manually by user
-                CalSelectButton_Click(this, null);
-            } else if (e.CalibList.selectedCal != string.Empty && ((string)CalListBox.SelectedItem) != e.CalibList.selectedCal) {
-                Application.Current.Dispatcher.Invoke(() => {
+            Application.Current.Dispatcher.Invoke(() => {
+                // select top item if not selected
+                if (e.CalibList.selectedCal == string.Empty) {
+                    CalListBox.SelectedIndex = 0;
+                    // this should trigger the CalSelectButton_Click as if the selection was done manually by user
+                    CalSelectButton_Click(this, null);
+                } else if (e.CalibList.selectedCal != string.Empty && ((string)CalListBox.SelectedItem) != e.CalibList.selectedCal) {
                     this.CalListBox.SelectedItem = e.CalibList.selectedCal;
                     this.SelectedCalTextBlock.Text = e.CalibList.selectedCal;
-                });
-            }
+                }
+            });
         }
 
         internal void SetTempProbeOffset(double offset) {
@@ -248,8 +249,9 @@ namespace VitalsBridgeConnector {
             this.InitializeCalListBox();
             this.HideNewCalUI();
             this.ShowCalUI();
-            // This assumes calCont has already been created by StartCalController.
-            await this.calCont.RequestCalList(CalType.Toco);
+            if (this.calCont != null) {
+                await this.calCont.RequestCalList(CalType.Toco);
+            }
         }
 
         private async void TempRadioBtn_Checked(object sender, RoutedEventArgs e) {
@@ -259,7 +261,9 @@ namespace VitalsBridgeConnector {
             this.InitializeCalListBox();
             this.HideNewCalUI();
             this.ShowCalUI();
-            await this.calCont.RequestCalList(CalType.Temp);
+            if (this.calCont != null) {
+                await this.calCont.RequestCalList(CalType.Temp);
+            }
         }
 
         private void ShowCalUI() {
@@ -282,10 +286,15 @@ namespace VitalsBridgeConnector {
         }
 
         /// <summary>
-        /// Unhooking the old NewCalController stops stale calibration events from reaching this
-        /// control after the type changes.
+        /// Unhooking the old NewCalController and stopping its countdown stops stale calibration
+        /// events from reaching this control after the type changes.
         /// </summary>
         private void HideNewCalUI() {
+            if (this.calTimer != null) {
+                this.calTimer.Stop();
+                this.calTimer.Elapsed -= this.CalTimerHandler;
+                this.calTimer.Dispose();
+            }
             if (this.newCalCont != null) {
                 this.newCalCont.NewCalEvent -= this.HandleNewCalEvent;
                 this.newCalCont = null;
@@ -320,8 +329,8 @@ namespace VitalsBridgeConnector {
         private void HandleSpO2LevelsEvent(object sender, SpO2LvlsEventArgs e) {
             Application.Current.Dispatcher.Invoke(() => {
                 // The readings are shown only while the info label is visible, that is during a
-                // countdown or value input.
-                if (CalInfoLbl.Visibility == Visibility.Visible) {
+                // countdown or value input of a calibration run.
+                if (CalInfoLbl.Visibility == Visibility.Visible && this.newCalCont != null) {
                     if (SelectedCalType == CalType.SpO2) {
                         this.CalInfoLbl.Text = string.Format("{0:0.##}  r:ir={1}:{2} {3},{4}",
                             this.newCalCont.SetCalVal, e.Lvls.red, e.Lvls.ir, e.Lvls.rGain, e.Lvls.irGain);
@@ -335,8 +344,9 @@ namespace VitalsBridgeConnector {
         }
 
         private void HandleNIBPDataEvent(object sender, NIBPDataEventArgs e) {
-            // This sets the label directly and does not go through the dispatcher.
-            this.NIBPPressLbl.Text = e.NibpData.cuffPress.ToString();
+            Application.Current.Dispatcher.Invoke(() => {
+                this.NIBPPressLbl.Text = e.NibpData.cuffPress.ToString();
+            });
         }
 
         private void ShowCalNameInputUI(bool show) {
@@ -388,8 +398,9 @@ namespace VitalsBridgeConnector {
         }
 
         private void CalSkipWaitBtn_Click(object sender, RoutedEventArgs e) {
-            // Setting the count to zero makes the next timer tick open the value input.
-            countdownSecs = 0;
+            // Setting the count to one makes the next timer tick reach zero, as a full countdown
+            // does, and open the value input.
+            countdownSecs = 1;
         }
 
         /// <summary>

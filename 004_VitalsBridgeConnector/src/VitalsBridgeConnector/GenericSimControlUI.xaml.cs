@@ -487,11 +487,11 @@ namespace VitalsBridgeConnector
 
         /// <summary>
         /// Checked means the vital is overridden off. With the default over2 of Ignore, only over1
-        /// == None checks the box. For temperatures, a T2 override of Off also checks it.
+        /// == Off checks the box. For temperatures, a T2 override of Off also checks it.
         /// </summary>
         private void UpdateCheckboxWithOverride(CheckBox cb, VitalsOverrideType over1, VitalsOverrideType over2 = VitalsOverrideType.Ignore)
         {
-            if (over1 == VitalsOverrideType.None || over2 == VitalsOverrideType.Off)
+            if (over1 == VitalsOverrideType.Off || over2 == VitalsOverrideType.Off)
             {
                 cb.IsChecked = true;
             }
@@ -1326,12 +1326,18 @@ namespace VitalsBridgeConnector
             if (SpO2ProbeOffCB.IsChecked == true)
             {
                 SpO2ValUpDown.Visibility = Visibility.Hidden;
-                vbCont.OverrideSpO2ProbeState(VitalsOverrideType.Off);
+                if (vbCont != null)
+                {
+                    vbCont.OverrideSpO2ProbeState(VitalsOverrideType.Off);
+                }
             }
             else
             {
                 SpO2ValUpDown.Visibility = Visibility.Visible;
-                vbCont.OverrideSpO2ProbeState(VitalsOverrideType.None);
+                if (vbCont != null)
+                {
+                    vbCont.OverrideSpO2ProbeState(VitalsOverrideType.None);
+                }
             }
         }
 

@@ -76,8 +76,11 @@ namespace VitalsBridgeConnector
         }
 
         void Timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e) {
-            Activate();
-            this.Focus();
+            // The timer fires on a pool thread, so the focus is taken on the UI thread.
+            Application.Current.Dispatcher.Invoke(() => {
+                Activate();
+                this.Focus();
+            });
         }
 
         private MenuItem CreateMenuItem(string header) {
@@ -105,7 +108,7 @@ namespace VitalsBridgeConnector
             } // end
 
             // If the model supports T2 temperature sensor
-            if (modelConfig.T1) {
+            if (modelConfig.T2) {
                 menu.Items.Add(CreateMenuItem("T2"));
             } // end
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -118,7 +119,7 @@ namespace VitalsBridgeConnector
             logger.Info("TryGetOneValue parsing: " + cleaned);
 
             // Fails on empty text or on more than one number, and sets val to -1.
-            if (Double.TryParse(cleaned, out tmp))
+            if (Double.TryParse(cleaned, NumberStyles.Float, CultureInfo.InvariantCulture, out tmp))
             {
                 val = tmp;
                 return true;
@@ -164,7 +165,7 @@ namespace VitalsBridgeConnector
                 }
 
                 // Needs at least two tokens. The first token is always the systolic value.
-                if ((parsed.Count >= 2) && Double.TryParse(parsed[0], out tmp))
+                if ((parsed.Count >= 2) && Double.TryParse(parsed[0], NumberStyles.Float, CultureInfo.InvariantCulture, out tmp))
                 {
                     val = tmp;
 
@@ -179,11 +180,11 @@ namespace VitalsBridgeConnector
 
                     // With three or more tokens, the third is used, which skips a stray middle
                     // token such as a lone ".".
-                    if ((parsed.Count >= 3) && Double.TryParse(parsed[2], out temp1))
+                    if ((parsed.Count >= 3) && Double.TryParse(parsed[2], NumberStyles.Float, CultureInfo.InvariantCulture, out temp1))
                     {
                         val2 = temp1;
                     }
-                    else if ((parsed.Count == 2) && Double.TryParse(parsed[1], out temp2))
+                    else if ((parsed.Count == 2) && Double.TryParse(parsed[1], NumberStyles.Float, CultureInfo.InvariantCulture, out temp2))
                     {
                         val2 = temp2;
                     }

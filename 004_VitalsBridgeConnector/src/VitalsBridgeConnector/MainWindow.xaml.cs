@@ -258,6 +258,10 @@ namespace VitalsBridgeConnector
                 commCont.StartReadingAsync();
 
                 logger.Info("Starting Status Controller");
+                if (statusCont != null)
+                {
+                    statusCont.Stop();
+                }
                 statusCont = new StatusController(commCont);
                 statusCont.CommunicationTroubles += Handle_Communication_Troubles;
 
@@ -309,7 +313,7 @@ namespace VitalsBridgeConnector
                 VbConnectListBox.Visibility = ConnectBtn.Visibility = ManualIPCB.Visibility = ManualIPLbl.Visibility = ManualIPText.Visibility = Visibility.Collapsed;
 
                 // These awaits run after the UI is switched to the connected layout. If either
-                // throws, the catch returns false with the controls already collapsed.
+                // throws, the catch shows the connection controls again and returns false.
                 await commCont.SendSystemTimeUpdate();
                 await statusCont.RequestStatus();
 
@@ -320,6 +324,8 @@ namespace VitalsBridgeConnector
             catch(Exception ex)
             {
                 logger.Warn("Cannot initialize connection: {0}", ex.Message);
+                ConnectBtn.Visibility = ManualIPCB.Visibility = Visibility.Visible;
+                ManualIPCB_Click(this, null);
                 return false;
             }
         }
@@ -329,8 +335,8 @@ namespace VitalsBridgeConnector
             try
             {
                 string vbConnStrResult = string.Empty;
-                // Searching stops for the whole connect attempt and restarts only on the failure
-                // path below.
+                // Searching stops for the whole connect attempt and restarts on every path that
+                // does not connect.
                 searchTimer.Stop();
 
                 // With no discovered units, a connect is only possible when a manual IP is
@@ -339,6 +345,7 @@ namespace VitalsBridgeConnector
                 {
                     if (!ManualIPCB.IsChecked.Value)
                     {
+                        searchTimer.Start();
                         return;
                     }
                 }
@@ -366,6 +373,7 @@ namespace VitalsBridgeConnector
                     {
                         ConnTextBlock.Text = string.Format("Cannot connect to {0}", ManualIPText.Text);
                         ConnectBtn.IsEnabled = true;
+                        searchTimer.Start();
 
                         return;
                     }
@@ -450,6 +458,7 @@ namespace VitalsBridgeConnector
                 // Clean everything back up because we sure are not in a good state and let the UI know.
                 ConnectBtn.IsEnabled = true;
                 ConnTextBlock.Text = "Failed";
+                searchTimer.Start();
                 return;
             }
         }
@@ -729,6 +738,10 @@ namespace VitalsBridgeConnector
                         else if (prevTabItem.Name.Equals("ManVitalsTab"))
                         {
                             manControlUI.NotifyUIHidden();
+                        }
+                        else if (prevTabItem.Name.Equals("CalibrationTab"))
+                        {
+                            calControlUI.StopCalController();
                         }
                         // Switching to saved states resets its UI each time.
                         savedStatesUI.ResetUI();

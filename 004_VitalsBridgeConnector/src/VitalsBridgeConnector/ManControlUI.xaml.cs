@@ -258,12 +258,12 @@ namespace VitalsBridgeConnector
 
 
         /// <summary>
-        /// The box is checked when the first channel's override is None or the second one is Off.
+        /// The box is checked when the first channel's override is Off or the second one is Off.
         /// The Ignore default means a single-channel call looks only at over1.
         /// </summary>
         private void UpdateCheckboxWithOverride(CheckBox cb, VitalsOverrideType over1, VitalsOverrideType over2 = VitalsOverrideType.Ignore)
         {
-            cb.IsChecked = ((VitalsOverrideType.None == over1)||(VitalsOverrideType.Off == over2));            
+            cb.IsChecked = ((VitalsOverrideType.Off == over1)||(VitalsOverrideType.Off == over2));            
         }
 
         /// <summary>
@@ -932,13 +932,19 @@ namespace VitalsBridgeConnector
             if (SpO2ProbeOffCB.IsChecked.Value)
             {
                 SpO2ValUpDown.Visibility = Visibility.Hidden;
-                vbCont.OverrideSpO2ProbeState(VitalsOverrideType.Off);
+                if (vbCont != null)
+                {
+                    vbCont.OverrideSpO2ProbeState(VitalsOverrideType.Off);
+                }
             }
             else
             {
                 AllCB.IsChecked = false;
                 SpO2ValUpDown.Visibility = Visibility.Visible;
-                vbCont.OverrideSpO2ProbeState(VitalsOverrideType.None);
+                if (vbCont != null)
+                {
+                    vbCont.OverrideSpO2ProbeState(VitalsOverrideType.None);
+                }
             }
         }
 

@@ -142,7 +142,7 @@ namespace VitalsBridgeConnector
                 logger.Info("No Model Configuration yet. Setting Timer Interval to 500 ms.");
                 timer.Interval = 500;
             }
-            else if (timer == null || timer.Interval != 500)
+            else
             {
                 logger.Warn("Model configuration may not have been properly set.");
                 CleanUp();

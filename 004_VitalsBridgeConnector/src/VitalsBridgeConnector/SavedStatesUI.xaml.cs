@@ -210,11 +210,11 @@ namespace VitalsBridgeConnector
                 co2Shape = vitalsController.CurrCO2Shape
             };
             
-            // The capnograph is shown before the overrides. The override call that follows
-            // rewrites the CO2 status label, so here the override text replaces the shape name.
+            // The overrides are shown before the capnograph, so the shape name replaces an empty
+            // CO2 status but not an override that turns CO2 off.
+            this.PopulateSavedStateUI(this.vbCont.CurrOverrides);
             this.PopulateSavedStateUI(c);
             this.PopulateSavedStateUI(this.vbCont.CurrECG);
-            this.PopulateSavedStateUI(this.vbCont.CurrOverrides);
             // At start no saved state is selected, whatever the live vitals are.
             this.savedStateLbl.Text = "none";
         }
@@ -420,9 +420,9 @@ namespace VitalsBridgeConnector
                 {
                     co2Shape = this.vbCont.CurrCO2Shape
                 };
+                this.PopulateSavedStateUI(this.vbCont.CurrOverrides);
                 this.PopulateSavedStateUI(capno);
                 this.PopulateSavedStateUI(this.vbCont.CurrECG);
-                this.PopulateSavedStateUI(this.vbCont.CurrOverrides);
                 // The live state is wrapped in a SavedState so it can be compared with the
                 // selected saved state.
                 var curr_ss = new SavedState()
@@ -461,9 +461,11 @@ namespace VitalsBridgeConnector
                 }
                 else
                 {
-                    this.savedStateLbl.Text = curr_ss.name;
                     // When the live values no longer match the selected state, the controller's
                     // selection is replaced by the live state under the name "(none)".
+                    curr_ss.name = "(none)";
+                    curr_ss.description = string.Empty;
+                    this.savedStateLbl.Text = curr_ss.name;
                     this.savedStatesCont.ResetSelection(curr_ss);
                 }
             });

@@ -111,8 +111,8 @@ namespace VitalsBridgeConnector
                 // Start at initial ratio (middle)
                 this.currRatio = SPO2_MIDDLE_RATIO;
             }
-            // Special Case: If our previous cal failed (currRatio == 5), we want to start from the root again, or else we'll just get that same result
-            else if (this.currRatio != 5 && !this.FindValGreaterThan(SPO2_UPPER_CAL_THRESHOLD))
+            // Search downward until a reading is above the upper threshold; at ratio 5 the search fails
+            else if (!this.FindValGreaterThan(SPO2_UPPER_CAL_THRESHOLD))
             {
                 // Changed logic to be more granular on the initial steps. 
                 if (this.currRatio > 75)
@@ -243,8 +243,8 @@ namespace VitalsBridgeConnector
 
             // Applies only if 100% was never reached. The point is placed 10 ratio units below the
             // highest reading's ratio, and never below 10. For example, 96% at ratio 75 adds [65,
-            // 100].
-            if (highestSpO2 < SPO2_MIDDLE_RATIO)
+            // 100]. A reading at ratio 10 or below leaves no room for the point, so none is added.
+            if (highestSpO2 < SPO2_MIDDLE_RATIO && highestSpO2Ratio > MIN_RATIO)
             {
                 highestSpO2Ratio -= MIN_RATIO;
                 if (highestSpO2Ratio < MIN_RATIO)

@@ -202,7 +202,7 @@ namespace VitalsBridgeConnector
 
                         // Drains whole chunks while enough data is buffered. GetWaveData removes
                         // the keys it reads, which is what lets this loop end; a chunk that
-                        // returns no samples removes nothing.
+                        // returns no samples is dropped from the buffer instead.
                         while (MillisOfBufferedData >= waveMillisToSend)
                         {
                             System.Collections.Generic.List<int> samples = GetWaveData(waveMillisToSend);
@@ -213,6 +213,8 @@ namespace VitalsBridgeConnector
                             logger.Info("Sending {0} wave samples.", samples.Count);
                             if (samples.Count > 0)
                                 ZalrevelWaveModelEvent(this, this.waveType, samples);
+                            else
+                                RemoveDataBefore(MinTimeStamp + waveMillisToSend);
                         }
                     }
                     else
@@ -279,12 +281,12 @@ namespace VitalsBridgeConnector
         }
 
         /// <summary>
-        /// Looks for the exact timestamp, then one above, then one below, to allow for 1 ms jitter;
-        /// throws if none of the three is buffered.
+        /// Looks for the timestamp one above, then the exact one, then one below, to allow for 1 ms
+        /// jitter; throws if none of the three is buffered.
         /// </summary>
         private int FindClosestTimeStamp(int timeStampToCheck)
         {
-            int timeStampToCheck2 = timeStampToCheck + 1;
+            int timeStampToCheck2 = timeStampToCheck + 2;
             lock (locker)
             {
                 while (timeStampToCheck2-- >= timeStampToCheck - 1)
@@ -554,8 +556,10 @@ namespace VitalsBridgeConnector
                     co2SampleQueue.Add(q);
             }
 
-            // First() throws if no samples have ever been queued. Analysis runs only once more
+            // Nothing is analysed while no samples are queued. Analysis runs only once more
             // than 1000 ms of samples are queued.
+            if (co2SampleQueue.Count == 0)
+                return;
             int currSample = co2SampleQueue.First().Key;
             if (co2SampleQueue.Last().Key - currSample > 1000) //every 1000 milliseconds calculate
             {
@@ -581,13 +585,15 @@ namespace VitalsBridgeConnector
                     prevCO2Samp = t;
                 }
                 co2SampleQueue.RemoveRange(0, index); /* remove the processed items from array */
-                // Throws if the remaining queue is empty, for example when every sample was
-                // consumed by the loop above.
-                currSample = co2SampleQueue.First().Key;
-                if (co2SampleQueue.Last().Key - currSample > 1000)
+                // The remaining queue is empty when every sample was consumed by the loop above.
+                if (co2SampleQueue.Count > 0)
                 {
-                    /* Something wrong - clear queue, restart */
-                    co2SampleQueue.Clear();
+                    currSample = co2SampleQueue.First().Key;
+                    if (co2SampleQueue.Last().Key - currSample > 1000)
+                    {
+                        /* Something wrong - clear queue, restart */
+                        co2SampleQueue.Clear();
+                    }
                 }
 
                 breathStateQueue15.Enqueue(breathState); /* put breath 1 or 0 into queue */

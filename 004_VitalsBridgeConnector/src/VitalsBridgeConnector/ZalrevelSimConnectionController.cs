@@ -257,6 +257,9 @@ namespace VitalsBridgeConnector
                     else
                     {
                         ZalrevelSimConnectionController.logger.Warn("Cannot connect to Zalrevel Simulator {0}", SelectedSimulator);
+                        // An address that no longer answers is forgotten, so the next connect goes
+                        // to the selected or first listed simulator.
+                        VitalsBridgeProperties.LastConnectedSimIPAddr = string.Empty;
                     }
                 }
                 else
