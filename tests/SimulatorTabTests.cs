@@ -6,6 +6,8 @@ using LordaLor;
 using NetClientLib;
 using VitalsBridge3.VitalsBridgeCommon;
 using VitalsBridgeConnector;
+using VitalsBridgeConnector.model;
+using VitalsBridge3.VitalsBridgeCommon.json;
 using Xunit;
 
 namespace VitalsBridge.Tests
@@ -25,8 +27,10 @@ namespace VitalsBridge.Tests
 			internal ZalrevelSimConnectionController SimConnCont;
 			internal ZalrevelVitalsController VitalsCont;
 
-			internal Forwarding()
+			internal Forwarding(string simulatorVersion = null)
 			{
+				if (simulatorVersion != null)
+					Simulator.Version = simulatorVersion;
 				Simulator.Start();
 				Link();
 			}
@@ -110,6 +114,62 @@ namespace VitalsBridge.Tests
 				f.Simulator.SetValue("FeEndCO2", 0.06);
 				UnitSession.WaitFor(() => f.UnitGotVitals("hr", 118) && f.UnitGotVitals("sbp", 95) && f.UnitGotVitals("dbp", 55)
 					&& f.UnitGotVitals("spO2", 88) && f.UnitGotVitals("rr", 22) && f.UnitGotVitals("etCO2", 44));
+			}
+		}
+
+		[Fact]
+		public void ApneaWatchRateOfANewerSimulatorReachesTheUnit()
+		{
+			using (var f = new Forwarding("9.6.9"))
+			{
+				f.Simulator.SetValue("Zalrevel.Response.Respiration.awRR_BreathsPerMinute", 17);
+				f.Simulator.SetValue("RespiratoryRate", 0);
+				UnitSession.WaitFor(() => f.UnitGotVitals("rr", 17));
+			}
+		}
+
+		[Fact]
+		public void AslLungPositionIsTrackedAgainAfterARelink()
+		{
+			using (var f = new Forwarding())
+			{
+				f.LoseAndRelink();
+				f.VitalsCont.UseZalrevelCO2Wave = false;
+				f.Simulator.SetValue("UserDefined.ASLUserDefVar1Value", "200");
+				UnitSession.WaitFor(() => f.VitalsCont.VentilationStatus == "CO2 wave source: ASL lung pos.");
+			}
+		}
+
+		[Fact]
+		public void AslBreathsAreReadByTheNewestTrackerOnly()
+		{
+			var stale = new List<ASLResp>();
+			var breaths = new List<ASLResp>();
+			// A started tracker, then one disposed once the newest exists, as the Simulator tab replaces them.
+			var older = new ASLCo2Model();
+			older.ASLRespEvent += (s, r) => { lock (stale) stale.Add(r); };
+			older.Start();
+			var replaced = new ASLCo2Model();
+			var tracker = new ASLCo2Model();
+			tracker.ASLRespEvent += (s, r) => { lock (breaths) breaths.Add(r); };
+			replaced.Dispose();
+			tracker.Start();
+			try
+			{
+				// The lung fills and empties: the peak ends an inspiration.
+				foreach (var (ms, pos) in new[] { (0, 100), (500, 300), (1000, 500), (1500, 300), (2000, 100) })
+					tracker.AddLungPos((ulong)ms, pos);
+				UnitSession.WaitFor(() => { lock (breaths) return breaths.Count > 0; });
+				Assert.Equal(RespStateType.Insp, breaths[0].respState);
+				Assert.Equal(1000, breaths[0].ms);
+				lock (stale)
+					Assert.Empty(stale);
+			}
+			finally
+			{
+				tracker.Stop();
+				tracker.Dispose();
+				older.Dispose();
 			}
 		}
 

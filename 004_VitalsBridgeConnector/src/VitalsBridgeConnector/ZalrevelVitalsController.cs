@@ -152,7 +152,7 @@ namespace VitalsBridgeConnector
                 string lleapVer = zalrevelSimInterface.GetVersion();
                 logger.Info("LLEAP version {0}", lleapVer);
 
-                if (lleapVer.StartsWith("9.6.7") || lleapVer.StartsWith("9.6.8") || lleapVer.StartsWith("9.7") )
+                if (lleapVer.StartsWith("9.6.7") || lleapVer.StartsWith("9.6.8") || lleapVer.StartsWith("9.6.9") || lleapVer.StartsWith("9.7") )
                 {
                     LLEAP6pt7OrGreater = true;
                 }
@@ -628,6 +628,7 @@ namespace VitalsBridgeConnector
                     ASLUserDefVar1Units.ValueChanged -= ASLUserDefVar1UnitsHandler;
 
                     ASLUserDefVar1Value = ASLUserDefVar1Units = null;
+                    UserDefinedEventHandlersSubscribed = false;
                 }
                 parametersSubscribed = false;
             }
@@ -1607,7 +1608,7 @@ namespace VitalsBridgeConnector
             {
                 if (co2AttachVar.Value && co2FlatlineVar.Value == 0)
                 {
-                    var etco2Scaled = (int)Math.Round(etCO2Var.Value * 730);
+                    var etco2Scaled = (int)Math.Round(etCO2Var.Value * 733);
                     wavesCont.EtCO2 = etco2Scaled;
                     vbVitalsCont.EndTidalCO2(etco2Scaled);
                 }

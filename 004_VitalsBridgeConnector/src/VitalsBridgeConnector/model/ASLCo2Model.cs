@@ -23,6 +23,16 @@ namespace VitalsBridgeConnector.model
         private static System.Timers.Timer timer;
 
         /// <summary>
+        /// The timer this instance made; it is the shared one until a newer instance replaces it.
+        /// </summary>
+        private readonly System.Timers.Timer ownTimer;
+
+        /// <summary>
+        /// Guards the shared sample list, which the data thread fills while the timer analyses it.
+        /// </summary>
+        private static readonly object lungPosLock = new object();
+
+        /// <summary>
         /// Checked only when inactive seconds, truncated to whole seconds, are a multiple of 15, so
         /// the first clear after 30 s comes at 45 s.
         /// </summary>
@@ -35,9 +45,10 @@ namespace VitalsBridgeConnector.model
         internal ASLCo2Model(int DeadSpaceVol = 100)
         {
             this.deadSpaceVol = DeadSpaceVol;
-            // Each new instance replaces the shared timer, so only the most recent instance's
-            // handler is attached to the new timer.
-            ASLCo2Model.timer = new System.Timers.Timer();
+            // Each new instance stops and replaces the shared timer, so only the most recent
+            // instance's handler is attached to a running timer.
+            ASLCo2Model.timer?.Dispose();
+            ASLCo2Model.timer = this.ownTimer = new System.Timers.Timer();
             ASLCo2Model.timer.Interval = 500;
             ASLCo2Model.timer.Elapsed += this.Timer_Elapsed;
             Reset();
@@ -48,11 +59,10 @@ namespace VitalsBridgeConnector.model
         /// </summary>
         ~ASLCo2Model()
         {
-            if (ASLCo2Model.timer != null)
+            if (this.ownTimer != null)
             {
-                ASLCo2Model.timer.Enabled = false;
-                // Dispose runs from the finalizer too, touching the shared timer that another
-                // instance may still use.
+                this.ownTimer.Enabled = false;
+                // Dispose runs from the finalizer too, touching only this instance's own timer.
                 this.Dispose();
             }
         }
@@ -81,16 +91,19 @@ namespace VitalsBridgeConnector.model
 
         internal void Dispose()
         {
-            if (ASLCo2Model.timer != null)
+            if (this.ownTimer != null)
             {
-                ASLCo2Model.timer.Elapsed -= this.Timer_Elapsed;
-                ASLCo2Model.timer.Dispose();
+                this.ownTimer.Elapsed -= this.Timer_Elapsed;
+                this.ownTimer.Dispose();
             }
         }
 
         internal void Start()
         {
-            ASLCo2Model.LungPosList.Clear();
+            lock (lungPosLock)
+            {
+                ASLCo2Model.LungPosList.Clear();
+            }
             ASLCo2Model.timer.Start();   // Initiating Timer for reading Vitals
             this.Started = true;
         }
@@ -98,7 +111,10 @@ namespace VitalsBridgeConnector.model
         private void Reset()
         {
             ASLCo2Model.timer.Stop();
-            ASLCo2Model.LungPosList.Clear();
+            lock (lungPosLock)
+            {
+                ASLCo2Model.LungPosList.Clear();
+            }
             this.Started = false;
         }
 
@@ -108,20 +124,23 @@ namespace VitalsBridgeConnector.model
             // after Stop.
             if (ASLCo2Model.timer.Enabled)
             {
-                secsInactive = 0;   // Resetting the inactivity period.
-                // Each stored value is the mean of the new sample and the previous stored value,
-                // e.g. a stored 200 and a new 300 store 250; the first sample is kept as is.
-                if (ASLCo2Model.LungPosList.Count > 0)
+                lock (lungPosLock)
                 {
-                    // averaging the lungPos with the previous item in the list to catch high/low data. 
+                    secsInactive = 0;   // Resetting the inactivity period.
+                    // Each stored value is the mean of the new sample and the previous stored value,
+                    // e.g. a stored 200 and a new 300 store 250; the first sample is kept as is.
+                    if (ASLCo2Model.LungPosList.Count > 0)
+                    {
+                        // averaging the lungPos with the previous item in the list to catch high/low data. 
 
-                    var posAvg = .5 * ASLCo2Model.LungPosList[ASLCo2Model.LungPosList.Count - 1].pos
-                     + .5 * lungPos;
-                    ASLCo2Model.LungPosList.Add(new LungPos(millis, posAvg));
-                }
-                else
-                {
-                    ASLCo2Model.LungPosList.Add(new LungPos(millis, lungPos));
+                        var posAvg = .5 * ASLCo2Model.LungPosList[ASLCo2Model.LungPosList.Count - 1].pos
+                         + .5 * lungPos;
+                        ASLCo2Model.LungPosList.Add(new LungPos(millis, posAvg));
+                    }
+                    else
+                    {
+                        ASLCo2Model.LungPosList.Add(new LungPos(millis, lungPos));
+                    }
                 }
             }
         }
@@ -169,8 +188,8 @@ namespace VitalsBridgeConnector.model
             ASLRespEventArgs time1Resp = null;
             var deleteCandidates = new List<LungPos>();
             // Above 8 s, every sample less than 5 s after the first is dropped and the first
-            // sample at or past 5 s becomes the new start; each later sample overwrites the event,
-            // so max and min come from the first and last samples of the buffer.
+            // sample at or past 5 s becomes the new start; the event's max and min come from the
+            // first sample and that one.
             if (BreathLength > 8.0)
             {
                 logger.Info("Long breath detected, firing inspiration and trimming lung position data.");
@@ -190,6 +209,7 @@ namespace VitalsBridgeConnector.model
                             max = (int)(ASLCo2Model.LungPosList[0].pos > ASLCo2Model.LungPosList[i].pos ? ASLCo2Model.LungPosList[0].pos : ASLCo2Model.LungPosList[i].pos),
                             min = (int)(ASLCo2Model.LungPosList[0].pos < ASLCo2Model.LungPosList[i].pos ? ASLCo2Model.LungPosList[0].pos : ASLCo2Model.LungPosList[i].pos)
                         };
+                        break;
                     }
                     else
                     {
@@ -271,148 +291,152 @@ namespace VitalsBridgeConnector.model
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            try
+            // The shared sample list is also filled by AddLungPos on the data thread.
+            lock (lungPosLock)
             {
-                if (this.HasBreathDataToAnalyze)
+                try
                 {
-                    // Counted on every tick that has data, and reset only by an expiration that
-                    // clears the dead space.
-                    secsNoExpiration += ASLCo2Model.timer.Interval / 1000.0;
-                    var time1Resp = TrimLungPosData();
-                    if (time1Resp != null)
+                    if (this.HasBreathDataToAnalyze)
                     {
-                        // Invoke throws if nothing is subscribed; the catch below then clears the
-                        // buffer.
-                        this.ASLRespEvent.Invoke(this, time1Resp); // Fire an Inspiration event to reflect breath depth.
-                    }
-                    else
-                    {
-                        secsNoValidBreaths += ASLCo2Model.timer.Interval / 1000.0;
-                    }
-
-                    while (this.HasBreathDataToAnalyze)
-                    {
-                        var inflectionPts = this.FindInflectionPoints();
-
-                        if (inflectionPts.Count > 0)
+                        // Counted on every tick that has data, and reset only by an expiration that
+                        // clears the dead space.
+                        secsNoExpiration += ASLCo2Model.timer.Interval / 1000.0;
+                        var time1Resp = TrimLungPosData();
+                        if (time1Resp != null)
                         {
-                            var i = inflectionPts[0].i;
-                            logger.Info("Inflection pt i: {0}; Resp Data: {1}", i, this.LungPosListAsString());
-                            // With equal timestamps the event would last 0 ms, so the first sample
-                            // is dropped and the search repeats.
-                            if (ASLCo2Model.LungPosList[i].ms > ASLCo2Model.LungPosList[0].ms)
-                            {
-                                var aslRespEvent = new ASLRespEventArgs();
-                                aslRespEvent.respState = inflectionPts[0].respState;
-                                // Round to nearest mmHg for display.
-                                int bpos = (int)Math.Round(ASLCo2Model.LungPosList[0].pos, 0);
-                                int ipos = (int)Math.Round(ASLCo2Model.LungPosList[i].pos, 0);
-                                // Event duration runs from the start of the buffer to the turning
-                                // point, e.g. 1200 ms to 3700 ms gives 2500.
-                                aslRespEvent.ms = (int)(ASLCo2Model.LungPosList[i].ms - ASLCo2Model.LungPosList[0].ms);
-                                var diff = Math.Abs(bpos - ipos);
-                                if (aslRespEvent.respState == RespStateType.Insp)
-                                {
-                                    aslRespEvent.max = ipos;
-                                    aslRespEvent.min = bpos;
-                                }
-                                else if (diff > this.deadSpaceVol)
-                                {
-                                    // If we haven't received an exp in a while (after the Max) then fire an impromptu expiration.
-                                    if (secsNoExpiration > 6.0)
-                                    {
-                                        var exp = new ASLRespEventArgs()
-                                        {
-                                            max = -1,
-                                            min = -1,
-                                            ms = -1,
-                                            respState = RespStateType.Insp
-                                        };
-                                        this.ASLRespEvent.Invoke(this, exp); // Fire an Inspiration event to reflect breath depth.
-                                    }
-                                    secsNoExpiration = 0;
-                                    aslRespEvent.max = bpos;
-                                    aslRespEvent.min = ipos;
-                                    // Expirations of 5 s or more are cut to 3500 ms, and the rest
-                                    // is sent as a one-unit inspiration, e.g. 6200 ms splits into
-                                    // 3500 Exp and 2700 Insp.
-                                    if (aslRespEvent.ms >= 5000)
-                                    {
-                                        // default Zalrevel BTP has a 3.5 secs pause, so split the Exp
-                                        int extraMs = aslRespEvent.ms - 3500;
-                                        aslRespEvent.ms = 3500;
-                                        this.ASLRespEvent.Invoke(this, aslRespEvent);// Fire!
-                                                                                      // Insert an Insp event
-                                        aslRespEvent = new ASLRespEventArgs();
-                                        aslRespEvent.ms = extraMs;
-                                        aslRespEvent.respState = RespStateType.Insp;
-                                        aslRespEvent.max = ipos+1;
-                                        aslRespEvent.min = ipos;// Force this Insp event above the deadspace
-                                    }
-                                    secsNoExpiration = 0;
-                                }
-                                else
-                                {
-                                    aslRespEvent.max = ipos;
-                                    aslRespEvent.min = bpos;
-                                    aslRespEvent.respState = RespStateType.Insp;
-                                    logger.Info("ASL expiration breath too small, sending as Insp breath: {0}", aslRespEvent.ToString());
-                                }
-                                // We keep getting valid breaths from the spirometer (even if in dead space)
-                                secsNoValidBreaths = 0;
-                                this.Started = true;
-                                logger.Info(aslRespEvent.ToString());
-                                this.ASLRespEvent.Invoke(this, aslRespEvent);// Fire!'
-                                // The turning point becomes the first sample, and so the start of
-                                // the next event.
-                                this.DeleteDataBefore(i);
-                            }
-                            else
-                            {
-                                logger.Warn("time seq. error: {0} <= {1}", 
-                                    ASLCo2Model.LungPosList[i].ms, ASLCo2Model.LungPosList[0].ms);
-                                ASLCo2Model.LungPosList.RemoveAt(0);
-                                continue;
-                            }
+                            // Invoke throws if nothing is subscribed; the catch below then clears the
+                            // buffer.
+                            this.ASLRespEvent.Invoke(this, time1Resp); // Fire an Inspiration event to reflect breath depth.
                         }
                         else
                         {
-                            break;
+                            secsNoValidBreaths += ASLCo2Model.timer.Interval / 1000.0;
+                        }
+
+                        while (this.HasBreathDataToAnalyze)
+                        {
+                            var inflectionPts = this.FindInflectionPoints();
+
+                            if (inflectionPts.Count > 0)
+                            {
+                                var i = inflectionPts[0].i;
+                                logger.Info("Inflection pt i: {0}; Resp Data: {1}", i, this.LungPosListAsString());
+                                // With equal timestamps the event would last 0 ms, so the first sample
+                                // is dropped and the search repeats.
+                                if (ASLCo2Model.LungPosList[i].ms > ASLCo2Model.LungPosList[0].ms)
+                                {
+                                    var aslRespEvent = new ASLRespEventArgs();
+                                    aslRespEvent.respState = inflectionPts[0].respState;
+                                    // Round to nearest mmHg for display.
+                                    int bpos = (int)Math.Round(ASLCo2Model.LungPosList[0].pos, 0);
+                                    int ipos = (int)Math.Round(ASLCo2Model.LungPosList[i].pos, 0);
+                                    // Event duration runs from the start of the buffer to the turning
+                                    // point, e.g. 1200 ms to 3700 ms gives 2500.
+                                    aslRespEvent.ms = (int)(ASLCo2Model.LungPosList[i].ms - ASLCo2Model.LungPosList[0].ms);
+                                    var diff = Math.Abs(bpos - ipos);
+                                    if (aslRespEvent.respState == RespStateType.Insp)
+                                    {
+                                        aslRespEvent.max = ipos;
+                                        aslRespEvent.min = bpos;
+                                    }
+                                    else if (diff > this.deadSpaceVol)
+                                    {
+                                        // If we haven't received an exp in a while (after the Max) then fire an impromptu expiration.
+                                        if (secsNoExpiration > 6.0)
+                                        {
+                                            var exp = new ASLRespEventArgs()
+                                            {
+                                                max = -1,
+                                                min = -1,
+                                                ms = -1,
+                                                respState = RespStateType.Insp
+                                            };
+                                            this.ASLRespEvent.Invoke(this, exp); // Fire an Inspiration event to reflect breath depth.
+                                        }
+                                        secsNoExpiration = 0;
+                                        aslRespEvent.max = bpos;
+                                        aslRespEvent.min = ipos;
+                                        // Expirations of 5 s or more are cut to 3500 ms, and the rest
+                                        // is sent as a one-unit inspiration, e.g. 6200 ms splits into
+                                        // 3500 Exp and 2700 Insp.
+                                        if (aslRespEvent.ms >= 5000)
+                                        {
+                                            // default Zalrevel BTP has a 3.5 secs pause, so split the Exp
+                                            int extraMs = aslRespEvent.ms - 3500;
+                                            aslRespEvent.ms = 3500;
+                                            this.ASLRespEvent.Invoke(this, aslRespEvent);// Fire!
+                                                                                          // Insert an Insp event
+                                            aslRespEvent = new ASLRespEventArgs();
+                                            aslRespEvent.ms = extraMs;
+                                            aslRespEvent.respState = RespStateType.Insp;
+                                            aslRespEvent.max = ipos+1;
+                                            aslRespEvent.min = ipos;// Force this Insp event above the deadspace
+                                        }
+                                        secsNoExpiration = 0;
+                                    }
+                                    else
+                                    {
+                                        aslRespEvent.max = ipos;
+                                        aslRespEvent.min = bpos;
+                                        aslRespEvent.respState = RespStateType.Insp;
+                                        logger.Info("ASL expiration breath too small, sending as Insp breath: {0}", aslRespEvent.ToString());
+                                    }
+                                    // We keep getting valid breaths from the spirometer (even if in dead space)
+                                    secsNoValidBreaths = 0;
+                                    this.Started = true;
+                                    logger.Info(aslRespEvent.ToString());
+                                    this.ASLRespEvent.Invoke(this, aslRespEvent);// Fire!'
+                                    // The turning point becomes the first sample, and so the start of
+                                    // the next event.
+                                    this.DeleteDataBefore(i);
+                                }
+                                else
+                                {
+                                    logger.Warn("time seq. error: {0} <= {1}", 
+                                        ASLCo2Model.LungPosList[i].ms, ASLCo2Model.LungPosList[0].ms);
+                                    ASLCo2Model.LungPosList.RemoveAt(0);
+                                    continue;
+                                }
+                            }
+                            else
+                            {
+                                break;
+                            }
                         }
                     }
+                    else
+                    {
+                        secsInactive += ASLCo2Model.timer.Interval / 1000.0;
+                    }
+                    int inactive = (int)secsInactive;
+                    // Truncation means the 15 s modulo matches only on whole-second ticks, and the
+                    // first match above 30 is 45.
+                    if ((inactive > ASLCo2Model.SECS_INACTIVE_THRESHOLD) && inactive % 15 == 0 /* Once per 15 secs */)
+                    {
+                        this.Started = false;
+                        logger.Info("No ASL data for {0} seconds.", inactive);
+                        ASLCo2Model.LungPosList.Clear();
+                    }
+                    else if (this.Started && secsNoValidBreaths >= SECS_NO_VALID_BREATHS_THRESH)
+                    {
+                        // If for some reason the breath data becomes a wash (bad data) then bail out and go back to looking for valid ASL breath. 
+                        // Once the ASL becomes valid again, it will take over from Zalrevel
+                        ASLCo2Model.LungPosList.Clear();
+                        this.Started = false;
+                        logger.Info("ASL data received, but no valid breaths for {0} seconds, reverting to Zalrevel RR.", SECS_NO_VALID_BREATHS_THRESH);
+                    }
                 }
-                else
+                catch (Exception ex)
                 {
-                    secsInactive += ASLCo2Model.timer.Interval / 1000.0;
-                }
-                int inactive = (int)secsInactive;
-                // Truncation means the 15 s modulo matches only on whole-second ticks, and the
-                // first match above 30 is 45.
-                if ((inactive > ASLCo2Model.SECS_INACTIVE_THRESHOLD) && inactive % 15 == 0 /* Once per 15 secs */)
-                {
-                    this.Started = false;
-                    logger.Info("No ASL data for {0} seconds.", inactive);
-                    ASLCo2Model.LungPosList.Clear();
-                }
-                else if (this.Started && secsNoValidBreaths >= SECS_NO_VALID_BREATHS_THRESH)
-                {
-                    // If for some reason the breath data becomes a wash (bad data) then bail out and go back to looking for valid ASL breath. 
-                    // Once the ASL becomes valid again, it will take over from Zalrevel
-                    ASLCo2Model.LungPosList.Clear();
-                    this.Started = false;
-                    logger.Info("ASL data received, but no valid breaths for {0} seconds, reverting to Zalrevel RR.", SECS_NO_VALID_BREATHS_THRESH);
-                }
-            }
-            catch (Exception ex)
-            {
-                logger.Warn("Unable to analyze breath data: {0}", ex.Message);
-                // Any failure drops all buffered data, so analysis restarts from fresh samples.
-                if (ASLCo2Model.LungPosList != null)
-                {
-                    ASLCo2Model.LungPosList.Clear();
-                } else  // Should never happen
-                {
-                    ASLCo2Model.LungPosList = new List<LungPos>();
+                    logger.Warn("Unable to analyze breath data: {0}", ex.Message);
+                    // Any failure drops all buffered data, so analysis restarts from fresh samples.
+                    if (ASLCo2Model.LungPosList != null)
+                    {
+                        ASLCo2Model.LungPosList.Clear();
+                    } else  // Should never happen
+                    {
+                        ASLCo2Model.LungPosList = new List<LungPos>();
+                    }
                 }
             }
         }
