@@ -268,13 +268,17 @@ namespace VitalsBridgeConnector
         {
             try
             {
-                foreach (var connProp in DiscoveredVBList)
+                // Discovery adds to the list under the same lock.
+                lock (this.locker)
                 {
-                    if (connProp.Equals(vbConn))
+                    foreach (var connProp in DiscoveredVBList)
                     {
-                        this.selectedConnProp = connProp;
-                        logger.Info("Selected: " + connProp.ToString());
-                        return true;
+                        if (connProp.Equals(vbConn))
+                        {
+                            this.selectedConnProp = connProp;
+                            logger.Info("Selected: " + connProp.ToString());
+                            return true;
+                        }
                     }
                 }
                 return false;

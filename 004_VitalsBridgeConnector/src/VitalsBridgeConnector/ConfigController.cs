@@ -28,12 +28,13 @@ namespace VitalsBridgeConnector
         private void HandleCalListUpdate(object sender, CalListEventArgs e)
         {
             // AsyncState holds the CalType that was requested, so replies for other types are
-            // ignored.
-            if (responseTaskSource != null && (CalType)responseTaskSource.Task.AsyncState == e.CalibList.calType)
+            // ignored. The source is read once, so the one checked is the one completed.
+            var source = responseTaskSource;
+            if (source != null && (CalType)source.Task.AsyncState == e.CalibList.calType)
             {
                 // An empty selection is reported as "None".
                 string result = string.IsNullOrEmpty(e.CalibList.selectedCal) ? "None" : e.CalibList.selectedCal;
-                responseTaskSource?.TrySetResult(result);
+                source.TrySetResult(result);
             }
         }
 

@@ -506,6 +506,10 @@ namespace VitalsBridgeConnector
         /// </summary>
         private void IbpCalTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            if (this.ibpCountdown < 0)
+            {
+                return;
+            }
             this.ibpCountdown -= 1;
             Application.Current.Dispatcher.Invoke(() =>
             {
@@ -742,8 +746,8 @@ namespace VitalsBridgeConnector
         private void IBPCalCancelBtn_Click(object sender, RoutedEventArgs e)
         {
             ibpCalTimer.Stop();
-            // A negative count keeps a tick already queued by the timer from reaching the "show
-            // entry" branch with a value that still passes.
+            // A negative count makes a tick already queued by the timer leave the count and the
+            // entry boxes alone.
             ibpCountdown = -1;
             ResetIBPCalUI();
             ResetIBPCalVitals(CalType.Temp, true);

@@ -94,16 +94,14 @@ namespace VitalsBridgeConnector
             {
                 this.vitalsValues = new Dictionary<VitalsBridge3.VitalsBridgeCommon.VitalsImageCaptureType, ImageVitalsValue>();
             }
-            else
-            {
-                this.vitalsValues.Clear();
-            }
 
+            // Entries are replaced, never removed, so a scan running on the timer thread always
+            // finds its type.
             foreach (VitalsBridge3.VitalsBridgeCommon.VitalsImageCaptureType t in Enum.GetValues(typeof(VitalsBridge3.VitalsBridgeCommon.VitalsImageCaptureType)))
             {
                 // Uses -1 as the starting value so that ScanScreenForData can detect the first
                 // loss of a reading and raise a reset only once.
-                this.vitalsValues.Add(t, new ImageVitalsValue((double)-1, (double)-1));
+                this.vitalsValues[t] = new ImageVitalsValue((double)-1, (double)-1);
             }
         }
 
@@ -272,7 +270,7 @@ namespace VitalsBridgeConnector
                     // only report images to vitals bridge that have values that make sense
                     // and values that are new (or when a UI refresh is due)
                     if (ScannedValsValid(t, tempVal, tempVal2)
-                        && ((this.vitalsValues[t].Value1 != tempVal) || (triggerUIUpdate)))
+                        && ((this.vitalsValues[t].Value1 != tempVal) || (this.vitalsValues[t].Value2 != tempVal2) || (triggerUIUpdate)))
                     {
                         this.vitalsValues[t].Value1 = tempVal;
                         this.vitalsValues[t].Value2 = tempVal2;

@@ -81,8 +81,6 @@ namespace VitalsBridgeConnector
             // dispatcher.
             imgCaptureCont.VitalsValueFromImageEvent += new ImageCaptureConfigController.VitalsValueFromImageEventHandler(ImageCaptureConfigCont_VitalsValueFromImageEvent);
             imgCaptureCont.ImageUpdateEvent += new ImageCaptureConfigController.ImageUpdateEventHandler(imgCaptureCont_ImageUpdateEvent);
-            // This handler is not detached in Window_Closing, so the controller keeps a reference
-            // to this window after it closes.
             imgCaptureCont.ResetVitalsImageEvent += new ImageCaptureConfigController.ResetVitalsImageEventHandler(imgCaptureCont_ResetVitalsImageEvent);
         }
 
@@ -249,6 +247,7 @@ namespace VitalsBridgeConnector
             {
                 imgCaptureCont.VitalsValueFromImageEvent -= new ImageCaptureConfigController.VitalsValueFromImageEventHandler(ImageCaptureConfigCont_VitalsValueFromImageEvent);
                 imgCaptureCont.ImageUpdateEvent -= new ImageCaptureConfigController.ImageUpdateEventHandler(imgCaptureCont_ImageUpdateEvent);
+                imgCaptureCont.ResetVitalsImageEvent -= new ImageCaptureConfigController.ResetVitalsImageEventHandler(imgCaptureCont_ResetVitalsImageEvent);
             }
         }
 
@@ -344,10 +343,10 @@ namespace VitalsBridgeConnector
             if (MessageBoxResult.Yes == MessageBox.Show("Are you certain you wish to reset all images of captured vital signs?", "Clear All Images?", MessageBoxButton.YesNo))
             {
                 logger.Info("Resetting all image data");
-                // Data is cleared only on Yes, but the images are reset either way.
+                // Data and images are cleared only on Yes.
                 imgCaptureCont.ClearAll();
+                CreateOrResetImageViews();
             }
-            CreateOrResetImageViews();
         }
 
         private void resetHelper(VitalsImageCaptureType t)

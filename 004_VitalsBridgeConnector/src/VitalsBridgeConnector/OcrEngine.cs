@@ -38,6 +38,7 @@ namespace VitalsBridgeConnector
             if (tesseractOcr != null)
             {
                 tesseractOcr.Dispose();
+                tesseractOcr = null;
             }
 
             if (engineType == TextEngineType.VanillaTesseract)

@@ -237,13 +237,14 @@ namespace VitalsBridgeConnector
                 ShowVitalsUIForVBModel(e.Config);
             }
             // A model with AMSco2 forces the LLEAP CO2 waveform box on; it never turns it off
-            // here. Setting IsChecked from code does not raise the Click handler, so the
-            // controller and saved setting are not updated by this step.
+            // here. Setting IsChecked from code does not raise the Click handler, so the handler
+            // is called to update the controller and saved setting.
             if (e.Config != null && e.Config.AMSco2)
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
                     useLLEAPCO2CB.IsChecked = true;
+                    UseLLEAP_CO2_CB_Checked(this, null);
                 });
                 
             }
@@ -277,6 +278,10 @@ namespace VitalsBridgeConnector
                 if (!m.T1)
                 {
                     this.temp2Lbl.Text = "Temp. (deg C)";
+                }
+                else
+                {
+                    this.temp2Lbl.Text = "Temp. 2 (deg C)";
                 }
             // Heart rate and respiration are shown for every model.
             ShowUI(this.otherVitalsUI, true);
@@ -352,7 +357,8 @@ namespace VitalsBridgeConnector
                         this.ConnectBtn.IsEnabled = true;
                         if (this.ManualIPCB.IsChecked == true)
                         {
-                            this.zalrevelSimListBox.Visibility = this.ManualIPCB.Visibility = this.ConnectBtn.Visibility = System.Windows.Visibility.Collapsed;
+                            this.zalrevelSimListBox.Visibility = System.Windows.Visibility.Collapsed;
+                            this.ManualIPCB.Visibility = this.ConnectBtn.Visibility = System.Windows.Visibility.Visible;
                             this.ManualIPLbl.Visibility = this.ManualIPText.Visibility = System.Windows.Visibility.Visible;
                         }
                         else
@@ -487,13 +493,15 @@ namespace VitalsBridgeConnector
                 // If the user selected the Manual IP checkbox, validate then pass to the zalrevel Conn cont
                 if (ManualIPCB.IsChecked == true)
                     {
-                    // An empty manual address ends the click without trying to connect.
+                    // An empty manual address ends the click without trying to connect, and the button
+                    // is enabled again.
                     if (!string.IsNullOrEmpty(ManualIPText.Text))
                     {
                         zalrevelConnCont.ManualIPAddress = this.ManualIPText.Text;
                     }
                     else
                     {
+                        ConnectBtn.IsEnabled = true;
                         return;
                     }
                 }
@@ -677,32 +685,34 @@ namespace VitalsBridgeConnector
             // The message box blocks this handler until dismissed, so the teardown below runs only
             // after the user closes it.
             System.Windows.MessageBox.Show("Interface to Zalrevel simulator lost connection.", "Simulator Disconnected", MessageBoxButton.OK, MessageBoxImage.Warning);
-            if (updateVitalsUITimer.Enabled)
-            {
-                updateVitalsUITimer.Stop();
-            }
-            connectedToSimulator = false;
-
-            // Everything tied to the lost connection is disposed and cleared, so the next start
-            // creates a new interface, connection and vitals controller.
-            if (zalrevelVitalsCont != null)
-            {
-                zalrevelVitalsCont.Stop(true);
-                zalrevelVitalsCont.Dispose();
-                zalrevelVitalsCont = null;
-            }
-
-            if (zalrevelConnCont != null)
-            {
-                zalrevelConnCont.ZalrevelSimDisconnectEvent -= HandleZalrevelSimDisconnectEvent;
-                zalrevelConnCont.Disconnect();
-                zalrevelConnCont = null;
-            }
-
-            zalrevelSimInterface = null;
-
+            // The teardown runs on the UI thread, so a vitals UI tick never uses a controller
+            // that is being disposed.
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
+                if (updateVitalsUITimer.Enabled)
+                {
+                    updateVitalsUITimer.Stop();
+                }
+                connectedToSimulator = false;
+
+                // Everything tied to the lost connection is disposed and cleared, so the next start
+                // creates a new interface, connection and vitals controller.
+                if (zalrevelVitalsCont != null)
+                {
+                    zalrevelVitalsCont.Stop(true);
+                    zalrevelVitalsCont.Dispose();
+                    zalrevelVitalsCont = null;
+                }
+
+                if (zalrevelConnCont != null)
+                {
+                    zalrevelConnCont.ZalrevelSimDisconnectEvent -= HandleZalrevelSimDisconnectEvent;
+                    zalrevelConnCont.Disconnect();
+                    zalrevelConnCont = null;
+                }
+
+                zalrevelSimInterface = null;
+
                 zalrevelSimStatusLbl.Text = "(Lost Connection to Simulator)";
             });
         }

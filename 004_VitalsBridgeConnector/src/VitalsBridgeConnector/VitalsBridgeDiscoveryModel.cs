@@ -49,6 +49,7 @@ namespace VitalsBridgeConnector
                 If OK, then keep the port open.
                 If not ok, close the port immediately.
             */
+            this.portListIndex = -1;
             this.timer = new Timer();
             // Each tick does one step. The first tick reads the port names, and each later tick
             // probes a single port. With 5 ports the first pass takes 7 ticks, about 2.45 s,
@@ -94,8 +95,8 @@ namespace VitalsBridgeConnector
         /// <param name="e">Timer event</param>
         private void HandleTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            // Port names are read only while the index is negative, which is only its initial
-            // value. Every later pass resets it to 0 and walks the same names again.
+            // Port names are read while the index is negative, at the start of every pass, so a
+            // port that appears later is probed too.
             if (this.portListIndex < 0)
             {
                 this.serialPortNames = SerialPort.GetPortNames();
@@ -151,7 +152,7 @@ namespace VitalsBridgeConnector
                 else
                 {
                     // No more ports to check.  Now, keep listening to the open ones.
-                    this.portListIndex = 0;
+                    this.portListIndex = -1;
                     // Later passes run every 2 s and retry ports that failed on earlier passes.
                     this.timer.Interval = 2000;  // Change time delay to check periodically.
                 }

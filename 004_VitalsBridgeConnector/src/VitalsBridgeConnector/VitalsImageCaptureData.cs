@@ -167,8 +167,11 @@ namespace VitalsBridgeConnector
                             // and centres it. A 60×30 capture becomes 180×90, with the original
                             // drawn at (60, 30). The wide border of exact BackgroundGrayScale also
                             // makes that value the most frequent in Binarize's histogram, which
-                            // Binarize's background check relies on.
-                            bitmap = DecreaseSizeOfNumber(t, bitmap, 200);
+                            // Binarize's background check relies on. The unpadded capture is
+                            // disposed once copied.
+                            Bitmap padded = DecreaseSizeOfNumber(t, bitmap, 200);
+                            bitmap.Dispose();
+                            bitmap = padded;
                             Binarize(t, bitmap);
                         }
                         this.imageProcessed = true;

@@ -171,8 +171,8 @@ namespace VitalsBridge3.VitalsBridgeCommon
         }
 
         /// <summary>
-        /// Time only accumulates; with a zero or negative duration percTransitioned stays 0, so
-        /// enum fields keep their start values while numeric fields take their end values.
+        /// Time only accumulates; with a zero or negative duration the transition is complete at
+        /// once, so every field takes its end value.
         /// </summary>
         internal void IncrementTime(uint seconds)
         {
@@ -186,6 +186,10 @@ namespace VitalsBridge3.VitalsBridgeCommon
                 {
                     percTransitioned = 1;
                 }
+            }
+            else
+            {
+                percTransitioned = 1;
             }
             currState = new SavedState();
             // PercTransitioned is the 0-100 value, so the name switches to the end state's name
