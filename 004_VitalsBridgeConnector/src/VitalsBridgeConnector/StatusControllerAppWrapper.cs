@@ -53,10 +53,11 @@ namespace VitalsBridgeConnector
 
         public void Start()
         {
-            // The started flag makes repeated Start calls do nothing.
-            if (!started)
+            // The started flag makes repeated Start calls do nothing once a controller has started;
+            // with no controller yet, a later Start starts it.
+            if (!started && statusCont != null)
             {
-                statusCont?.Start();
+                statusCont.Start();
                 started = true;
             }
         }
