@@ -325,7 +325,14 @@ namespace VitalsBridgeConnector
             {
                 logger.Warn("Cannot initialize connection: {0}", ex.Message);
                 ConnectBtn.Visibility = ManualIPCB.Visibility = Visibility.Visible;
-                ManualIPCB_Click(this, null);
+                if (ManualIPCB.IsChecked.Value)
+                {
+                    ManualIPLbl.Visibility = ManualIPText.Visibility = Visibility.Visible;
+                }
+                else
+                {
+                    VbConnectListBox.Visibility = Visibility.Visible;
+                }
                 return false;
             }
         }
