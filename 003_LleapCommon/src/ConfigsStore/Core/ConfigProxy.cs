@@ -31,8 +31,8 @@ namespace Lleap.Common.ConfigsStore.Core
 
 			try
 			{
-				// GetType is intercepted so callers see the settings interface type, not the proxy
-				// class; reflection over its properties depends on this.
+				// GetType on the transparent proxy is answered by the runtime from the proxied type and
+				// does not reach here; ConfigStore.Build reflects over typeof(T) itself.
 				if (method.Name == "GetType")
 					//handle for GetType() method
 					return new ReturnMessage(typeof(T), null, 0, methodCall.LogicalCallContext, methodCall);
