@@ -216,6 +216,9 @@ namespace VitalsBridge.Tests
 			// The next chunk's end (2010) is missing: it is dropped and the one after it is read.
 			Assert.True(System.Threading.Tasks.Task.Run(() => model.AddWaveData(Samples(2010, 3000, 2010, -1))).Wait(5000));
 			Assert.Equal(2, chunks.Count);
+			// The jitter allowed is 1 ms either way: 2990 answers for 2989 but not for 2992.
+			Assert.True(model.HasTimeStamp(2989));
+			Assert.False(model.HasTimeStamp(2992));
 		}
 
 		[Fact]

@@ -286,10 +286,10 @@ namespace VitalsBridgeConnector
         /// </summary>
         private int FindClosestTimeStamp(int timeStampToCheck)
         {
-            int timeStampToCheck2 = timeStampToCheck + 2;
+            int timeStampToCheck2 = timeStampToCheck + 1;
             lock (locker)
             {
-                while (timeStampToCheck2-- >= timeStampToCheck - 1)
+                for (; timeStampToCheck2 >= timeStampToCheck - 1; timeStampToCheck2--)
                 {
                     if (this.cachedWaveData.ContainsKey(timeStampToCheck2))
                         return timeStampToCheck2;
