@@ -80,7 +80,6 @@ namespace UnifiedTranslation
 
             string key = null;
             bool getDataValues = false;
-            string data = null;
 
             using (XmlReader reader = XmlReader.Create(resxFileStream))
             {
@@ -98,7 +97,6 @@ namespace UnifiedTranslation
                                 // Resetting here drops a pending key whose value text never
                                 // arrived, so an empty value is never stored and never leaks into
                                 // the next entry.
-                                data = null;  // this allows us to store the data text if the data text is empty in the XML file
                                 getDataValues = false;
                             }
                             else if (reader.Name.Equals("value", StringComparison.CurrentCultureIgnoreCase) && key != null && !getDataValues)
@@ -125,10 +123,8 @@ namespace UnifiedTranslation
                             {
                                 // Any text under the value element counts, including whitespace,
                                 // if the reader reports it as Text rather than Whitespace.
-                                data = reader.Value;
-                                resources[key] = data;
+                                resources[key] = reader.Value;
                                 key = null;
-                                data = null;
                                 getDataValues = false;
                             }
                             break;

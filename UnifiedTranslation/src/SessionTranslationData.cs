@@ -231,9 +231,6 @@ namespace UnifiedTranslation
             // Only get data values out of the dictionary.
             bool getDataValues = false;
 
-            // The data value for this item
-            string data = null;
-
             // Create an XmlReader
             using (XmlReader reader = XmlReader.Create(resxFileStream))
             {
@@ -249,7 +246,6 @@ namespace UnifiedTranslation
                             if (reader.Name.Equals("data", StringComparison.CurrentCultureIgnoreCase))
                             {
                                 key = reader.GetAttribute("name");
-                                data = null;  // this allows us to store the data text if the data text is empty in the XML file
                             }
                             else if (reader.Name.Equals("value", StringComparison.CurrentCultureIgnoreCase) && key != null && !getDataValues)
                             {
@@ -267,10 +263,8 @@ namespace UnifiedTranslation
                         case XmlNodeType.Text:
                             if (key != null && getDataValues)
                             {
-                                data = reader.Value;
-                                resources[key] = data;
+                                resources[key] = reader.Value;
                                 key = null;
-                                data = null;
                                 getDataValues = false;
                             }
                             break;

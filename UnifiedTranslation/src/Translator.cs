@@ -770,11 +770,10 @@ namespace UnifiedTranslation
                 if (startIndex > 0 && endIndex > startIndex)
                 {
                     // Exist in translation resource, but not defined in xaml. So add here and remove it from reses transaltion.
-                    var id = key;
-                    eventValueUnit = translation.Substring(translation.IndexOf("[") + 1, translation.IndexOf("]") - translation.IndexOf("[") - 1);
+                    eventValueUnit = translation.Substring(startIndex + 1, endIndex - startIndex - 1);
                     if (session != null)
                     {
-                        session.AddCustomResponseValueUnit(id, eventValueUnit);
+                        session.AddCustomResponseValueUnit(key, eventValueUnit);
                     }
                     translation = translation.Remove(startIndex, endIndex - startIndex + 1).Replace("  ", " ").Trim();
                 }
@@ -988,16 +987,13 @@ namespace UnifiedTranslation
         public static string TranslateFormattedDrugRouteWithValue(string routeId, string concentration, string dividend, string divisor, bool shortVersion = false, SessionTranslationData session = null)
         {
             string route = TranslateDrugRoute(routeId, shortVersion, session);
-            string concentrationValue = concentration;
-            string dividendValue = dividend;
-            string divisorValue = divisor;
 
             var dictionary = new Dictionary<string, string>();
 
             dictionary["route"] = route;
-            dictionary["concentration"] = concentrationValue;
-            dictionary["divident"] = dividendValue;
-            dictionary["divisor"] = divisorValue;
+            dictionary["concentration"] = concentration;
+            dictionary["divident"] = dividend;
+            dictionary["divisor"] = divisor;
 
             var formatting = TranslateDrug("FORMAT_ROUTE_DATA", shortVersion, null, session);
 
@@ -1007,14 +1003,13 @@ namespace UnifiedTranslation
         public static string TranslateFormattedDrugRouteWithFixedDose(string routeId, string dose, string dividend, bool shortVersion = false, SessionTranslationData session = null)
         {
             string route = TranslateDrugRoute(routeId, shortVersion, session);
-            string doseValue = dose;
 
             string dividendValue = TranslateDrug(dividend, shortVersion, null, session);
 
             var dictionary = new Dictionary<string, string>();
 
             dictionary["route"] = route;
-            dictionary["dose"] = doseValue;
+            dictionary["dose"] = dose;
             dictionary["divident"] = dividendValue;
 
             var formatting = TranslateDrug("FORMAT_FIXED_DOSE_ROUTE_DATA", shortVersion, null, session);
@@ -1037,24 +1032,23 @@ namespace UnifiedTranslation
         public static string TranslateFormattedDrugWithValue(string drugId, string routeId, string dose, string concentration,
                                                         bool isStartedValid = false, bool hasStarted = false, int capTotal = 0, bool shortVersion = false, string alias = null, SessionTranslationData session = null)
         {
-            double limit = 0;
+            double numericDose = 0;
             // A non-numeric dose is first translated as presentation text. Numeric doses pass
             // through, although both then go through Translate without a session.
-            if (!double.TryParse(dose, out limit))
+            if (!double.TryParse(dose, out numericDose))
             {
                 dose = TranslateSession(dose, shortVersion, null, session, loggingAndPresentationResources);
             }
 		
             string route = TranslateDrugRoute(routeId, shortVersion, session);
             string doseValue = Translator.Translate(dose, false, null, null);
-            string concentrationValue = concentration;
             string drug = TranslateDrug(drugId, shortVersion, alias, session);
 
             var dictionary = new Dictionary<string, string>();
 
             dictionary["route"] = route;
             dictionary["dose"] = doseValue;
-            dictionary["concentration"] = concentrationValue;
+            dictionary["concentration"] = concentration;
             dictionary["drug"] = drug;
 
             if (capTotal < 60)
@@ -1385,7 +1379,7 @@ namespace UnifiedTranslation
                     // against the event resource files. This is tried only with the UI culture,
                     // and without the session, because storedSession is already null by this
                     // point.
-                    eventTranslation = TranslateAliasedStringWithCulture_(possibleResource, "Zalrevel.Event." + key, eventStandard, storedSession, Thread.CurrentThread.CurrentUICulture);
+                    eventTranslation = TranslateAliasedStringWithCulture_(possibleResource, ZalrevelEvent + key, eventStandard, storedSession, Thread.CurrentThread.CurrentUICulture);
                     if (eventTranslation != null) return eventTranslation;
                 }
 
