@@ -54,7 +54,7 @@ namespace LordaLor
         /// <summary>
         /// Refuses a write to a read-only parameter.
         /// </summary>
-        public static void ThrowWriteParameterNowAllowed(Parameter parameter)
+        public static void ThrowWriteParameterNotAllowed(Parameter parameter)
         {
             throw new ManikinException("Parameter '" + parameter.Name + "' is read-only: writing it is not allowed.");
         }

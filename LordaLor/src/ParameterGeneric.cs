@@ -60,7 +60,7 @@ namespace LordaLor
                 if (CanWrite)
                     parameter.paramValue = value;
                 else
-                    ParameterHelper.ThrowWriteParameterNowAllowed(this);
+                    ParameterHelper.ThrowWriteParameterNotAllowed(this);
             }
         }
 
@@ -79,7 +79,7 @@ namespace LordaLor
                 if (CanWrite)
                     parameter.paramValue = System.Convert.ToString(value);
                 else
-                    ParameterHelper.ThrowWriteParameterNowAllowed(this);
+                    ParameterHelper.ThrowWriteParameterNotAllowed(this);
             }
         }
         #endregion
