@@ -30,7 +30,6 @@ namespace Lleap.Common.Configs
 		public override IMessage Invoke(IMessage msg)
 		{
 			var methodCall = msg as IMethodCallMessage;
-			var method = methodCall.MethodBase as MethodInfo;
 
 			try
 			{
@@ -51,11 +50,11 @@ namespace Lleap.Common.Configs
 				// so callers see the original error.
 				if (e is TargetInvocationException && e.InnerException != null)
 				{
-					return new ReturnMessage(e.InnerException, msg as IMethodCallMessage);
+					return new ReturnMessage(e.InnerException, methodCall);
 				}
 				else
 				{
-					return new ReturnMessage(e, msg as IMethodCallMessage);
+					return new ReturnMessage(e, methodCall);
 				}
 			}
 		}

@@ -54,11 +54,11 @@ namespace Lleap.Common.ConfigsStore.Core
 				// here; a reflection wrapper is unwrapped so the caller sees the real cause.
 				if (e is TargetInvocationException && e.InnerException != null)
 				{
-					return new ReturnMessage(e.InnerException, msg as IMethodCallMessage);
+					return new ReturnMessage(e.InnerException, methodCall);
 				}
 				else
 				{
-					return new ReturnMessage(e, msg as IMethodCallMessage);
+					return new ReturnMessage(e, methodCall);
 				}
 			}
 		}
