@@ -23,7 +23,7 @@ namespace VitalsBridgeConnector
         private UdpClient udpClient;
         private CancellationTokenSource cts = null;
         private readonly static int UDP_PORT = 14998;
-        protected Hashtable tcpRelies;
+        protected Hashtable tcpReplies;
         protected Hashtable serialReplies;
         protected Hashtable bleReplies;
         protected List<ConnProperties> DiscoveredVBList;
@@ -35,7 +35,7 @@ namespace VitalsBridgeConnector
 
         public BaseDiscoveryModel()
         {
-            tcpRelies = new Hashtable();
+            tcpReplies = new Hashtable();
             serialReplies = new Hashtable();
             bleReplies = new Hashtable();
             DiscoveredVBList = new List<ConnProperties>();
@@ -55,7 +55,7 @@ namespace VitalsBridgeConnector
                 udpClient.Close();
                 udpClient.Dispose();
             }
-            this.tcpRelies.Clear();
+            this.tcpReplies.Clear();
             this.bleReplies.Clear();
         }
 
