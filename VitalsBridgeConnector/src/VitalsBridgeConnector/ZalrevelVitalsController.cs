@@ -352,7 +352,7 @@ namespace VitalsBridgeConnector
                 // These handlers normally fire only on change. Calling them directly with null
                 // arguments pushes the current attach and flatline state once at start.
                 EcgAttachEventHandler(this, null);
-                ApbFlatlineEventHandler(this, null);
+                AbpFlatlineEventHandler(this, null);
                 PapFlatlineEventHandler(this, null);
                 CvpFlatlineEventHandler(this, null);
 
@@ -520,7 +520,7 @@ namespace VitalsBridgeConnector
                     fhrVar.ValueChanged += FHRVarEventHandler;
 
                     /* Waveform Flatline Buttons */
-                    abpFlatlineZalrevel.ValueChanged += ApbFlatlineEventHandler;
+                    abpFlatlineZalrevel.ValueChanged += AbpFlatlineEventHandler;
 
                     cvpFlatline.ValueChanged += CvpFlatlineEventHandler;
 
@@ -605,7 +605,7 @@ namespace VitalsBridgeConnector
                 if (fhrVar != null) fhrVar.ValueChanged -= FHRVarEventHandler;
 
                 /* Waveform Flatline Buttons */
-                if (abpFlatlineZalrevel != null) abpFlatlineZalrevel.ValueChanged -= ApbFlatlineEventHandler;
+                if (abpFlatlineZalrevel != null) abpFlatlineZalrevel.ValueChanged -= AbpFlatlineEventHandler;
                 if (cvpFlatline != null) cvpFlatline.ValueChanged -= CvpFlatlineEventHandler;
                 if (papFlatline != null) papFlatline.ValueChanged -= PapFlatlineEventHandler;
                 if (co2FlatlineVar != null) co2FlatlineVar.ValueChanged -= Co2FlatlineEventHandler;
@@ -1368,7 +1368,7 @@ namespace VitalsBridgeConnector
             }
         }
 
-        private void ApbFlatlineEventHandler(object sender, PropertyChangedEventArgs e)
+        private void AbpFlatlineEventHandler(object sender, PropertyChangedEventArgs e)
         {
             if (active)
             {

@@ -815,7 +815,7 @@ namespace VitalsBridge3.VitalsBridgeCommon
         internal event StatusRequestEventHandler StatusRequestEvent;
         internal event LogToClientRequestEventHandler LogToClientRequestEvent;
         internal event LogListEventHandler LogListEvent;
-        internal event LotIoTEventHandler LogIoTEvent;
+        internal event LogIoTEventHandler LogIoTEvent;
         internal event NetworkStatusRequestEventHandler WifiStatusRequestEvent;
         internal event NetworkStatusDataEventHandler NetworkStatusDataEvent;
         internal event BPCalDataEventHandler BPCalDataEvent;
@@ -860,7 +860,7 @@ namespace VitalsBridge3.VitalsBridgeCommon
         internal delegate void StatusRequestEventHandler(object sender);
         internal delegate void LogToClientRequestEventHandler(object sender, LogRequestEventArgs e);
         internal delegate void LogListEventHandler(object sender, LogListEventArgs e);
-        internal delegate void LotIoTEventHandler(object sender, LogIoTEventArgs e);
+        internal delegate void LogIoTEventHandler(object sender, LogIoTEventArgs e);
         internal delegate void NetworkStatusRequestEventHandler(object sender);
         internal delegate void NetworkStatusDataEventHandler(object sender, NetworkStatusData networkStatusData);
         internal delegate void BPCalDataEventHandler(object sender, BPCalDataEventArgs e);
