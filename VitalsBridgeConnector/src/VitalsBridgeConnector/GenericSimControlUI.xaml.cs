@@ -281,7 +281,7 @@ namespace VitalsBridgeConnector
         /// </summary>
         private void SetValUpDownStateEnabled(VitalsImageCaptureType t)
         {
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 NumericUpDown ctrTypeValUpDown = GetNumericUpDownForVitalsType(t);
                 if (ctrTypeValUpDown != null)
@@ -298,7 +298,7 @@ namespace VitalsBridgeConnector
                     ctr2ndTypeValUpDown.BorderBrush = Brushes.LightGray;
                     ctr2ndTypeValUpDown.IsEnabled = true;
                 }
-            }));
+            });
         }
 
         /// <summary>
@@ -308,7 +308,7 @@ namespace VitalsBridgeConnector
         /// </summary>
         private void UpdateValueFromImageCapture(VitalsImageCaptureType t, double val, double val2)
         {
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 NumericUpDown ctrTypeValUpDown = GetNumericUpDownForVitalsType(t);
                 if (ctrTypeValUpDown != null)
@@ -359,7 +359,7 @@ namespace VitalsBridgeConnector
                         ctr2ndTypeValUpDown.IsEnabled = true;
                     }
                 }
-            }));
+            });
         }
 
         // END image capture related helpers
@@ -383,7 +383,7 @@ namespace VitalsBridgeConnector
             if (e.Config != null)
             {
                 modelConfig = e.Config;
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     configUI(FmUI, e.Config.IsFM);
                     configUI(saveUI, e.Config.SavedStatesEnabled);
@@ -448,7 +448,7 @@ namespace VitalsBridgeConnector
                     {
                         CaptureFromScreenBtn.Visibility = Visibility.Collapsed;
                     }
-                }));
+                });
             }
         }
 
@@ -521,7 +521,7 @@ namespace VitalsBridgeConnector
         {
             if (vbCont != null)
             {
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     VitalsData v = vbCont.CurrVitals;
                     VitalsOverride vo = vbCont.CurrOverrides;
@@ -643,7 +643,7 @@ namespace VitalsBridgeConnector
                             vbCont.SetFhrAuto(f.fhrAuto);
                         }
                     }
-                }));
+                });
             }
         }
 
@@ -991,7 +991,7 @@ namespace VitalsBridgeConnector
         /// </summary>
         private void SysTimerHelper(object sender, ElapsedEventArgs e)
         {
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 if (keyboardInterval.TryGetValue(CmdType.SysNIBP, out Timer nibpTmr) && sender == nibpTmr)
                 {
@@ -1001,7 +1001,7 @@ namespace VitalsBridgeConnector
                 {
                     SetBP(Convert.ToInt32(SysPAPValUpDown.Value), Convert.ToInt32(DiaPAPValUpDown.Value), CmdType.SysPAP);
                 }
-            }));
+            });
         }
 
         /// <summary>
@@ -1488,10 +1488,10 @@ namespace VitalsBridgeConnector
         /// </summary>
         private void HandleLblTimer(object sender, ElapsedEventArgs e)
         {
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 SavedStateLbl.Text = string.Empty;
-            }));
+            });
             timer.Enabled = false;
         }
 

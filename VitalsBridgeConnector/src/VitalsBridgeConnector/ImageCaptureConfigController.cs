@@ -101,7 +101,7 @@ namespace VitalsBridgeConnector
             {
                 // Uses -1 as the starting value so that ScanScreenForData can detect the first
                 // loss of a reading and raise a reset only once.
-                this.vitalsValues[t] = new ImageVitalsValue((double)-1, (double)-1);
+                this.vitalsValues[t] = new ImageVitalsValue(-1, -1);
             }
         }
 

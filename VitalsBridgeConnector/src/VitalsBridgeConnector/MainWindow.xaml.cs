@@ -561,7 +561,7 @@ namespace VitalsBridgeConnector
                     {
                         // A battery percentage while charging is shown only when the model config
                         // sets UpdatedPwrBatt.
-                        PowerTextBlock.Text = string.Format("Charging {0}%", BatteryLevelsModel.GetBatteryPerc((int)e.Status.battLvlCnts));
+                        PowerTextBlock.Text = string.Format("Charging {0}%", BatteryLevelsModel.GetBatteryPerc(e.Status.battLvlCnts));
                     }
                     else
                     {
@@ -581,7 +581,7 @@ namespace VitalsBridgeConnector
                     // controls are left unchanged.
                     if (e.Status.battLvlCnts >= 0)
                     {
-                        if (BatteryLevelsModel.CriticalBattery((int)e.Status.battLvlCnts))
+                        if (BatteryLevelsModel.CriticalBattery(e.Status.battLvlCnts))
                         {
                             // The critical dialog shows once per low spell. The flag clears when
                             // the level leaves critical or power is plugged in.
@@ -594,7 +594,7 @@ namespace VitalsBridgeConnector
                             }
                             PowerTextBlock.Foreground = new SolidColorBrush(Colors.Red);
                         }
-                        else if (BatteryLevelsModel.LowBattery((int)e.Status.battLvlCnts))
+                        else if (BatteryLevelsModel.LowBattery(e.Status.battLvlCnts))
                         {
                             PowerTextBlock.Foreground = new SolidColorBrush(Colors.Orange);
                             criticalBattMsgShown = false;
@@ -605,12 +605,12 @@ namespace VitalsBridgeConnector
                             criticalBattMsgShown = false;
                         }
 
-                        manControlUI.NIBP_BatteryUIInteraction((int)e.Status.battLvlCnts);
-                        simControlUI.NIBP_BatteryUIInteraction((int)e.Status.battLvlCnts);
+                        manControlUI.NIBP_BatteryUIInteraction(e.Status.battLvlCnts);
+                        simControlUI.NIBP_BatteryUIInteraction(e.Status.battLvlCnts);
 
                         // The percentage comes from the same raw count used for the colour
                         // thresholds.
-                        PowerTextBlock.Text = string.Format("{0}%", BatteryLevelsModel.GetBatteryPerc((int)e.Status.battLvlCnts));
+                        PowerTextBlock.Text = string.Format("{0}%", BatteryLevelsModel.GetBatteryPerc(e.Status.battLvlCnts));
                     }
                     else
                     {

@@ -164,7 +164,7 @@ namespace VitalsBridgeConnector
         {
             if (e.Config != null)
             {
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     configUI(FmUI, e.Config.IsFM);
                     configUI(saveUI, e.Config.SavedStatesEnabled);
@@ -200,7 +200,7 @@ namespace VitalsBridgeConnector
                     {
                         this.Pcwp_CB.Visibility = this.DefibBtn.Visibility = Visibility.Collapsed;
                     }
-                }));
+                });
             }
         }
 
@@ -288,7 +288,7 @@ namespace VitalsBridgeConnector
         {
             if (vbCont != null)
             {
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     VitalsData newState = vbCont.CurrVitals;
                     VitalsOverride overrides = vbCont.CurrOverrides;
@@ -346,7 +346,7 @@ namespace VitalsBridgeConnector
                     }
                     if (VitalsBridgeProperties.ModelConfig.ICP)
                     {
-                        ICPValUpDown.Value = (double)newState.AUXP;
+                        ICPValUpDown.Value = newState.AUXP;
                         UpdateCheckboxWithZero(ZeroICPCB, overrides.icpZeroState);
                     }
                     if (VitalsBridgeProperties.ModelConfig.CO2)
@@ -378,7 +378,7 @@ namespace VitalsBridgeConnector
                     }
 
 
-                }));
+                });
             }
         }
 
@@ -388,13 +388,13 @@ namespace VitalsBridgeConnector
         /// </summary>
         internal void RefreshSelectVitals()
         {
-            vbCont.EndTidalCO2((int)vbCont.CurrVitals.etCO2);
+            vbCont.EndTidalCO2(vbCont.CurrVitals.etCO2);
             vbCont.Spo2(vbCont.CurrVitals.spO2);
             vbCont.Temperature(vbCont.CurrVitals.t1, CmdType.T1);
             vbCont.Temperature(vbCont.CurrVitals.t2, CmdType.T2);
             vbCont.SetFhrAuto(vbCont.CurrFhr.fhrAuto);
-            vbCont.SetTocoBetweenContractionDurSecs((int)vbCont.CurrToco.AutoBetDur);
-            vbCont.SetTocoContractionDurSecs((int)vbCont.CurrToco.AutoContrDur);
+            vbCont.SetTocoBetweenContractionDurSecs(vbCont.CurrToco.AutoBetDur);
+            vbCont.SetTocoContractionDurSecs(vbCont.CurrToco.AutoContrDur);
         }
 
         
@@ -719,13 +719,13 @@ namespace VitalsBridgeConnector
                        
             if ((bpType.Equals(CmdType.SysNIBP)) || (bpType.Equals(CmdType.DiaNIBP)))
             {
-                this.SysBPValUpDown.Value = (double)sys;
-                this.DiaBPValUpDown.Value = (double)dia;                
+                this.SysBPValUpDown.Value = sys;
+                this.DiaBPValUpDown.Value = dia;                
             }
             else if ((bpType.Equals(CmdType.SysPAP)) || (bpType.Equals(CmdType.DiaPAP)))
             {
-                this.SysPAPValUpDown.Value = (double)sys;
-                this.DiaPAPValUpDown.Value = (double)dia;
+                this.SysPAPValUpDown.Value = sys;
+                this.DiaPAPValUpDown.Value = dia;
             }
 
             if ((bpType.Equals(CmdType.SysNIBP)) || (bpType.Equals(CmdType.DiaNIBP)))
@@ -1086,10 +1086,10 @@ namespace VitalsBridgeConnector
         /// </summary>
         private void HandleLblTimer(object sender, ElapsedEventArgs e)
         {
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 SavedStateLbl.Text = String.Empty;
-            }));
+            });
 
             timer.Enabled = false;
         }

@@ -53,7 +53,7 @@ namespace VitalsBridgeConnector
             {
                 // NewCalEvent is raised without a null check, so a handler must be attached before
                 // Start.
-                NewCalEvent(this, new VitalsBridgeCommon.NewCalEventArgs(calModel.CalibType, (float)setCalVal, 0, false, string.Empty));
+                NewCalEvent(this, new VitalsBridgeCommon.NewCalEventArgs(calModel.CalibType, setCalVal, 0, false, string.Empty));
             }
         }
 
@@ -66,13 +66,13 @@ namespace VitalsBridgeConnector
             setCalVal = calModel.GetNextNewCalVal();
             if (calModel.Calibrating)
             {
-                NewCalEvent(this, new VitalsBridgeCommon.NewCalEventArgs(calModel.CalibType, (float)setCalVal, calModel.CalData.calPts.Count, false, string.Empty));
+                NewCalEvent(this, new VitalsBridgeCommon.NewCalEventArgs(calModel.CalibType, setCalVal, calModel.CalData.calPts.Count, false, string.Empty));
             }
             else
             {
                 // The final event carries the model's result summary and its complete flag set to
                 // true.
-                NewCalEvent(this, new VitalsBridgeCommon.NewCalEventArgs(calModel.CalibType, (float)setCalVal, calModel.CalData.calPts.Count, true, calModel.ResultStr));
+                NewCalEvent(this, new VitalsBridgeCommon.NewCalEventArgs(calModel.CalibType, setCalVal, calModel.CalData.calPts.Count, true, calModel.ResultStr));
             }
         }
 

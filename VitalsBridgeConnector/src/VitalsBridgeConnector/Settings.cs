@@ -55,7 +55,7 @@ namespace VitalsBridgeConnector
             {
                 // Returns null when no device has been saved, unlike the "N/A" used for the
                 // address fields.
-                return AppSettings.GetValueOrDefault(ConnectedDeviceKey, (string)null);
+                return AppSettings.GetValueOrDefault(ConnectedDeviceKey, null);
             }
             set
             {

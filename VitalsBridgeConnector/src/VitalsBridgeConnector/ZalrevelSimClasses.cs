@@ -440,7 +440,7 @@ namespace VitalsBridgeConnector
                             {
                                 accum += v;
                             }
-                            int avg = (int)Math.Round(accum / (double)samplesChunk.Count, 0);
+                            int avg = (int)Math.Round(accum / samplesChunk.Count, 0);
                             samples.Add(avg);
                             samplesChunk.Clear();
                         }

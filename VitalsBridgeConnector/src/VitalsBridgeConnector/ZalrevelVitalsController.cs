@@ -715,7 +715,7 @@ namespace VitalsBridgeConnector
                 // The wave runs from 0 to 500 and completes one period per breath. At RR 12,
                 // dIntSecs is 5 and dInterval is 5000 ms. At runningTimeMS 1250 the sine is
                 // sin(π/2) = 1, giving 500; at 3750 it gives 0.
-                double dSinVal = (250 * Math.Sin((2*Math.PI)/dInterval*(double)runningTimeMS))+250;
+                double dSinVal = (250 * Math.Sin((2*Math.PI)/dInterval*runningTimeMS))+250;
 
                 // Set the values for the user-defined variables
                 SetASLUserDefVariables(zalrevelSimInterface, dSinVal);
@@ -1224,7 +1224,7 @@ namespace VitalsBridgeConnector
         {
             if (fhrVar != null)
             {
-                return (int)fhrVar.Value;
+                return fhrVar.Value;
             }
 
             return -1;

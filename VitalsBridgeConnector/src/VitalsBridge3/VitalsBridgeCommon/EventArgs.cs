@@ -510,6 +510,6 @@ namespace VitalsBridge3.VitalsBridgeCommon
         /// <summary>
         /// Toco that puts the set value on the toco channel.
         /// </summary>
-        internal Toco CalToco => new Toco { OverVal = (int)CalSetValue };
+        internal Toco CalToco => new Toco { OverVal = CalSetValue };
     }
 }

@@ -103,7 +103,7 @@ namespace VitalsBridge3.VitalsBridgeCommon
             ret.dPAP = Transition(a.dPAP, b.dPAP);
             ret.etCO2 = Transition(a.etCO2, b.etCO2);
             ret.hr = Transition(a.hr, b.hr);
-            ret.ICPWaveType = TransitionGenericType((int)a.ICPWaveType, (int)b.ICPWaveType);
+            ret.ICPWaveType = TransitionGenericType(a.ICPWaveType, b.ICPWaveType);
             ret.mbp = Transition(a.mbp, b.mbp);
             ret.mPAP = Transition(a.mPAP, b.mPAP);
             ret.PCWP = Transition(a.PCWP, b.PCWP);
