@@ -1175,8 +1175,7 @@ namespace VitalsBridgeConnector
             {
                 // Every non-None Zalrevel value maps to the bridge value one lower. This relies on
                 // the two enums keeping the same order after None.
-                var bridgeESType = (ECGExtraSystoleType)((int)zalrevelESType - 1);
-                return bridgeESType;
+                return (ECGExtraSystoleType)((int)zalrevelESType - 1);
             }
         }
 
