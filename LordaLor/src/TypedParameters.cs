@@ -86,7 +86,7 @@ namespace LordaLor
             get
             {
                 var number = Value;
-                return Enum.IsDefined(typeof(T), number) ? (T)Enum.ToObject(typeof(T), number) : (T?)null;
+                return Enum.IsDefined(typeof(T), number) ? (T)Enum.ToObject(typeof(T), number) : null;
             }
         }
     }
